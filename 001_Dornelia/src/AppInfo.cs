@@ -209,6 +209,9 @@ namespace Dornelia
         public bool Outline = true, PrintHeaderFooter = true, AutoCorrect = true, SmartQuotes = true, PageView = false;
         public string SpellLang = "";
         public string LastUpdateCheck = "";
+        public string ReleaseRepo = "zalmetec/dil";            // "user/repo" der Versionen (Releases)
+        public string ReleaseServer = "https://api.github.com";  // Adresse des Release-Servers
+        public string IgnoredUpdate = "";                       // Version, die nicht mehr angeboten wird
         public string Language = "";      // "" = nach Systemsprache, sonst "de" oder "en"
         public string FontName = "Calibri";
         public string PrintHeader, PrintFooter; // null = Standard (mit Platzhaltern)
@@ -250,6 +253,9 @@ namespace Dornelia
                     s.PageView = Json.B(d, "pageView", s.PageView);
                     s.SpellLang = Json.S(d, "spellLang") ?? "";
                     s.LastUpdateCheck = Json.S(d, "lastUpdateCheck") ?? "";
+                    s.ReleaseRepo = Json.S(d, "releaseRepo") ?? s.ReleaseRepo;
+                    s.ReleaseServer = Json.S(d, "releaseServer") ?? s.ReleaseServer;
+                    s.IgnoredUpdate = Json.S(d, "ignoredUpdate") ?? "";
                     s.Language = Json.S(d, "language") ?? "";
                     s.FontName = Json.S(d, "fontName") ?? s.FontName;
                     // No fallback here: a missing key leaves null, which HeaderText and FooterText
@@ -298,6 +304,7 @@ namespace Dornelia
                 d["autoCorrect"] = AutoCorrect; d["smartQuotes"] = SmartQuotes;
                 d["pageView"] = PageView; d["spellLang"] = SpellLang;
                 d["lastUpdateCheck"] = LastUpdateCheck; d["language"] = Language;
+                d["releaseRepo"] = ReleaseRepo; d["releaseServer"] = ReleaseServer; d["ignoredUpdate"] = IgnoredUpdate;
                 d["fontName"] = FontName; d["fontSize"] = FontSize;
                 d["printHeader"] = PrintHeader;
                 d["printFooter"] = PrintFooter;

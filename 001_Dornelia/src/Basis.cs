@@ -55,6 +55,8 @@ namespace Dornelia
         public static bool Ask(string text) { return Show(text, MessageBoxIcon.Question, MessageBoxButtons.YesNo) == DialogResult.Yes; }
         public static void Warn(string text) { Show(text, MessageBoxIcon.Warning); }
         public static void Error(string text) { Show(text, MessageBoxIcon.Error); }
+        /// <summary>Das kurze Wort vor der Meldung eines Fehlschlags.</summary>
+        public static string Fail { get { return L.T("Fehler"); } }
         public static string Input(string prompt, string title, string def)
         {
             // Queued test answers are used in order; once the queue is empty, the default value is

@@ -136,7 +136,7 @@ namespace Dornelia
             ta.Controls.Add(new Label { Text = L.T("Vorhandene Dokumente bleiben im alten Ordner."), Location = new Point(16, 276), AutoSize = true, ForeColor = theme.Muted });
 
             TabPage te = Page(tabs, L.T("Editor"));
-            Row(te, L.T(""), 16);
+            Row(te, L.T("Standardschrift:"), 16);
             font = Combo(te, 16, System.Drawing.FontFamily.Families.Select(f => f.Name).ToArray());
             font.DropDownStyle = ComboBoxStyle.DropDown; font.Text = s.FontName;
             Row(te, L.T("Standardgröße:"), 50);

@@ -110,6 +110,26 @@ namespace Dornelia {
 
     // ---------- Über ----------
     class AboutDialog : DialogBase {
+        public AboutDialog(MainForm main) : base(L.T("Über") + " Dil", 440, 250) {
+            int clicks = 0;
+            PictureBox logo = new PictureBox { Image = Logo.Draw(96), Location = new Point(24, 24), Size = new Size(96, 96), Cursor = Cursors.Hand };
+            // Hartnäckiges Klicken aufs Logo (fünfmal) schaltet das Geheim-Menü frei.
+            logo.Click += delegate {
+                if (++clicks != 5) return;
+                main.UnlockSecret("logo"); main.ShowSecretMenu();
+                Msg.Show(L.T("Geheim-Menü freigeschaltet!"));
+            };
+            Controls.Add(logo);
+            Controls.Add(new Label { Text = AppInfo.Name, Font = new Font("Segoe UI", 20f, FontStyle.Bold), Location = new Point(136, 20), AutoSize = true });
+            Controls.Add(new Label { Text = string.Format(L.T("Dateibrowser, Editor und Textprogramm für das .dornelia-Format (v{0})."), AppInfo.Version),
+                Location = new Point(136, 64), Size = new Size(288, 36) });
+            Lbl(L.T("Ein Programm von"), 136, 106);
+            LinkLabel studio = new LinkLabel { Text = AppInfo.Studio, Location = new Point(136, 126), AutoSize = true };
+            studio.LinkClicked += OnLink;
+            Controls.Add(studio);
+            Lbl(string.Format(L.T("Geheimnisse gefunden: {0} / {1}"), main.SecretStore.Found.Count, Secrets.Ids.Length), 136, 156).ForeColor = theme.Secret;
+            AcceptButton = CancelButton = Btn(L.T("OK"), 344, 206, 80, DialogResult.OK);
+        }
         protected override void OnLoad(EventArgs e) {
             base.OnLoad(e); if (!theme.Dark) BackColor = Color.White;
         }

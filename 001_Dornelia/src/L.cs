@@ -530,6 +530,7 @@ namespace Dornelia
             { "Text vorlesen (Strg+Umschalt+R) – vom Cursor an oder die Markierung", "Read aloud (Ctrl+Shift+R) – from the cursor or the selection" },
             { "Typografische Anführungszeichen „…“, Gedankenstrich – und …", "Smart quotes “…”, en dash – and …" },
             { "Update", "Update" },
+            { "Fehler", "Error" },
             { "Vorlesen", "Read aloud" },
             { "Vorlesen ist nicht möglich:", "Reading aloud is not possible:" },
             { "Zeilen- und &Absatzabstand", "Line and &paragraph spacing" },

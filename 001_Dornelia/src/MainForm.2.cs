@@ -30,7 +30,7 @@ namespace Dornelia
             cbSize.SelectedIndexChanged += delegate { float v; if (!updating && float.TryParse(cbSize.Text, out v)) SetSelFont(null, v); };
             cbSize.KeyDown += (s, e) => { if (e.KeyCode == Keys.Return) { e.SuppressKeyPress = true; float v; if (float.TryParse(cbSize.Text, out v) && v > 0 && v <= 400) SetSelFont(null, v); } };
 
-            btnBold = TB(L.T("F"), L.T(""), () => ToggleStyle(FontStyle.Bold), FontStyle.Bold);
+            btnBold = TB(L.T("F"), L.T("Fett (Strg+B)"), () => ToggleStyle(FontStyle.Bold), FontStyle.Bold);
             btnItalic = TB(L.T("K"), L.T("Kursiv (Strg+I)"), () => ToggleStyle(FontStyle.Italic), FontStyle.Italic);
             btnUnder = TB("U", L.T("Unterstrichen (Strg+U)"), () => ToggleStyle(FontStyle.Underline), FontStyle.Underline);
             btnStrike = TB("S", L.T("Durchgestrichen"), () => ToggleStyle(FontStyle.Strikeout), FontStyle.Strikeout);
@@ -112,7 +112,7 @@ namespace Dornelia
                 MI(L.T("&Rückgängig"), () => rtb.Undo(), Keys.None, "Strg+Z"),
                 MI(L.T("&Wiederholen"), () => rtb.Redo(), Keys.None, "Strg+Y"),
                 Sep(),
-                MI(L.T("Cu&t"), () => rtb.Cut(), Keys.None, "Strg+X"),
+                MI(L.T("&Ausschneiden"), () => rtb.Cut(), Keys.None, "Strg+X"),
                 MI(L.T("&Kopieren"), () => rtb.Copy(), Keys.None, "Strg+C"),
                 MI(L.T("&Einfügen"), () => rtb.Paste(), Keys.None, "Strg+V"),
                 MI(L.T("Alles &markieren"), () => rtb.SelectAll(), Keys.None, "Strg+A"),

@@ -234,7 +234,7 @@ namespace Dornelia
       try
       {
         DorneliaDoc v = DorneliaFile.Read(cur.Path);
-        string enc = v.Encrypted ? string.Format(L.T("Ja (AES-256, {0} PBKDF2-Runden)"), Json.I(v.Encryption, "iterations")) : L.T("Nein");
+        string enc = v.Encrypted ? string.Format(L.T("Ja (AES-256, {0} PBKDF2-Runden)"), Json.I(v.Encryption, "iterations", DorneliaFile.Iterations)) : L.T("Nein");
         Msg.Show(
           L.T("Datei:") + "  " + cur.Path + "\n" +
           L.T("Format:") + "  DORNELIA " + L.T("Version") + " " + v.Version + "\n" +
@@ -573,7 +573,7 @@ namespace Dornelia
         menu.Items.Add(Sep());
       }
       menu.Items.AddRange(new ToolStripItem[] {
-        MI(L.T(""), delegate { rtb.Cut(); }, Keys.None, "Strg+X"),
+        MI(L.T("Ausschneiden"), delegate { rtb.Cut(); }, Keys.None, "Strg+X"),
         MI(L.T("Kopieren"), delegate { rtb.Copy(); }, Keys.None, "Strg+C"),
         MI(L.T("Einfügen"), delegate { rtb.Paste(); }, Keys.None, "Strg+V"),
         MI(L.T("Alles markieren"), delegate { rtb.SelectAll(); }, Keys.None, "Strg+A"),

@@ -321,11 +321,12 @@ namespace Dornelia
             string repo = S.ReleaseRepo.Contains("/") ? S.ReleaseRepo.Split('/')[1] : S.ReleaseRepo;
 
             var update = await Updater.WaitForUpdateAsync(user, repo);
+            S.LastUpdateCheck = DateTime.Now.ToString("o"); S.Save();
             if (update == null) { if (manual) Msg.Show(L.T("Du hast bereits die neueste Version."), MessageBoxIcon.Information, MessageBoxButtons.OK); return; }
 
             string tag = update.TagName;
             if (!manual && S.IgnoredUpdate == tag) return;
-            if (!Msg.Ask(string.Format(L.T("Eine neue Version von Dil ist verfügbar."), tag, cur)))
+            if (!Msg.Ask(string.Format(L.T("Eine neue Version ist da: {0} (installiert: {1})"), tag, cur)))
             { if (!manual && Msg.Ask(L.T("Diese Version nicht mehr anbieten?"))) { S.IgnoredUpdate = tag; S.Save(); } return; }
             string asset = update.GetAssetUrl("Dil-Setup.exe");
             if (string.IsNullOrEmpty(asset)) { asset = update.GetAssetUrl("DilSetup.exe"); }

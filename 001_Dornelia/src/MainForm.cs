@@ -330,7 +330,7 @@ namespace Dornelia
             if (File.Exists(path)) { Msg.Warn(string.Format(L.T("'{0}' existiert bereits."), name)); return; }
             // An empty document is created on disk first, and then it is opened like any other
             // existing file.
-            try { DorneliaFile.Save(path, ""); }
+            try { DorneliaFile.Save(path, "", "", null, null); }
             catch (Exception ex) { Msg.Error(ex.Message); return; }
             RefreshBrowser();
             OpenDocument(path);

@@ -182,7 +182,7 @@ namespace Dornelia
                             .P(Environment.UserName + " · " + Date, DocBuilder.Fmt(10f, false, gray))
                             .Empty()
                             .H1(L.T("Einleitung")).P(L.T("Worum geht es?"))
-                            .H1(L.T("Hauptteil")).H2(L.T("")).P(L.T("Text …")).H2(L.T("")).P(L.T("Text …"))
+                            .H1(L.T("Hauptteil")).H2(L.T("Abschnitt 1")).P(L.T("Text …")).H2(L.T("Abschnitt 2")).P(L.T("Text …"))
                             .H1(L.T("Fazit")).P(L.T("Zusammenfassung …"))
                             .Rtf();
                     }

@@ -1,0 +1,388 @@
+using System;
+using System.Collections.Generic;
+using System.Drawing;
+using System.Drawing.Drawing2D;
+using System.Runtime.InteropServices;
+using System.Windows.Forms;
+
+namespace Dornelia
+{
+    /// <summary>
+    /// Der Editor jedes Tabs: RichEdit 5.0, wo es sich laden lässt, mit Markierungen über dem Text
+    /// (Rechtschreibfehler, Suchtreffer, Kommentare, vorgelesenes Wort, Seitenumbrüche), dem
+    /// Absatzformat von RichEdit und dem Seitenumbruch für Druck und Seitenansicht.
+    /// </summary>
+    internal class DorneliaTextBox : RichTextBox
+    {
+        // Mono draws a RichTextBox of its own; only the framework's wraps the Windows RichEdit
+        // control, so only there do the RichEdit messages below reach anything.
+        static readonly bool native = Type.GetType("Mono.Runtime") == null;
+        static readonly bool rich50 = LoadRich50();
+
+        const int WM_PAINT = 0x000F, WM_USER = 0x0400;
+        const int EM_GETFIRSTVISIBLELINE = 0x00CE, EM_LINESCROLL = 0x00B6;
+        const int EM_FORMATRANGE = WM_USER + 57, EM_GETPARAFORMAT = WM_USER + 61, EM_SETPARAFORMAT = WM_USER + 71, EM_GETTEXTEX = WM_USER + 94;
+        const int PFM_OFFSET = 0x4, PFM_NUMBERING = 0x20, PFM_SPACEAFTER = 0x80, PFM_LINESPACING = 0x100;
+        const int PFM_NUMBERINGSTYLE = 0x2000, PFM_NUMBERINGTAB = 0x4000, PFM_NUMBERINGSTART = 0x8000;
+        const short PFN_ARABIC = 2, PFNS_PERIOD = 0x200;
+
+        /// <summary>Markierungen, je {Anfang, Länge}.</summary>
+        public List<int[]> SpellErrors = new List<int[]>(), Highlights = new List<int[]>(), CommentMarks = new List<int[]>();
+        /// <summary>Das Wort, das gerade vorgelesen wird, oder null.</summary>
+        public int[] SpeakMark;
+        /// <summary>Seitenanfänge (Seitenansicht); ab dem zweiten steht dort eine Umbruchlinie mit PageLabel.</summary>
+        public List<int> PageStarts = new List<int>();
+        public string PageLabel = "{0}";
+        public SpellChecker Spell;
+        public bool SpellEnabled = true;
+
+        static bool LoadRich50()
+        {
+            try { return NativeMethods.LoadLibrary("msftedit.dll") != IntPtr.Zero; }
+            catch (EntryPointNotFoundException) { return false; }
+            catch (DllNotFoundException) { return false; }
+        }
+
+        public bool IsRichEdit50 { get { return rich50; } }
+
+        protected override CreateParams CreateParams
+        {
+            get { CreateParams p = base.CreateParams; if (rich50) p.ClassName = "RICHEDIT50W"; return p; }
+        }
+
+        // ---- Text mit einer Stelle je Zeichenposition ----
+
+        /// <summary>Der Text mit '\r' als Absatzende, ein Zeichen je Position (RawText.Length == TextLength).</summary>
+        public string RawText
+        {
+            get
+            {
+                if (!native || !IsHandleCreated) return Text.Replace('\n', '\r');
+                int n = TextLength + 1;
+                // GT_RAWTEXT (4) keeps the table and object marks of RichEdit 5.0 in the text.
+                GETTEXTEX gt = new GETTEXTEX { cb = n * 2, flags = rich50 ? 4 : 0, codepage = 1200 };
+                IntPtr buf = Marshal.AllocHGlobal(n * 2), pgt = Marshal.AllocHGlobal(Marshal.SizeOf(gt));
+                try
+                {
+                    Marshal.StructureToPtr(gt, pgt, false);
+                    int got = NativeMethods.SendMessage(Handle, EM_GETTEXTEX, pgt, buf).ToInt32();
+                    return Marshal.PtrToStringUni(buf, Math.Max(0, got));
+                }
+                finally { Marshal.FreeHGlobal(buf); Marshal.FreeHGlobal(pgt); }
+            }
+        }
+
+        /// <summary>Der Text zwischen zwei Positionen, auf den Text beschnitten.</summary>
+        public string GetRange(int start, int end)
+        {
+            string t = RawText;
+            start = Math.Max(0, Math.Min(start, t.Length));
+            end = Math.Max(start, Math.Min(end, t.Length));
+            return t.Substring(start, end - start);
+        }
+
+        // ---- Rechtschreibung ----
+
+        public void RunSpellCheck()
+        {
+            SpellErrors = Spell != null && Spell.Available && SpellEnabled ? Spell.Check(RawText) : new List<int[]>();
+            Invalidate();
+        }
+
+        /// <summary>Der Rechtschreibfehler, in dem index liegt, oder null.</summary>
+        public int[] ErrorAt(int index)
+        {
+            return SpellErrors.Find(e => index >= e[0] && index < e[0] + e[1]);
+        }
+
+        // ---- Markierungen über dem Text ----
+
+        protected override void WndProc(ref Message m)
+        {
+            base.WndProc(ref m);
+            if (m.Msg == WM_PAINT) PaintMarks();
+        }
+
+        void PaintMarks()
+        {
+            int len = TextLength;
+            if (len == 0 || SpellErrors.Count + Highlights.Count + CommentMarks.Count + PageStarts.Count == 0 && SpeakMark == null) return;
+            int first = GetCharIndexFromPosition(Point.Empty);
+            int last = GetCharIndexFromPosition(new Point(ClientSize.Width, ClientSize.Height)) + 1;
+            using (Graphics g = CreateGraphics())
+            using (SolidBrush find = new SolidBrush(Color.FromArgb(90, 255, 200, 0)))
+            using (SolidBrush note = new SolidBrush(Color.FromArgb(55, 235, 140, 30)))
+            using (SolidBrush speak = new SolidBrush(Color.FromArgb(80, 80, 160, 255)))
+            using (Pen noteLine = new Pen(Color.FromArgb(235, 140, 30)))
+            using (Pen wave = new Pen(Color.Red))
+            {
+                foreach (int[] m in Highlights) foreach (Rectangle r in Spans(g, m, first, last, len)) g.FillRectangle(find, r);
+                foreach (int[] m in CommentMarks)
+                    foreach (Rectangle r in Spans(g, m, first, last, len)) { g.FillRectangle(note, r); g.DrawLine(noteLine, r.Left, r.Bottom - 1, r.Right, r.Bottom - 1); }
+                if (SpeakMark != null) foreach (Rectangle r in Spans(g, SpeakMark, first, last, len)) g.FillRectangle(speak, r);
+                foreach (int[] m in SpellErrors)
+                    foreach (Rectangle r in Spans(g, m, first, last, len))
+                    {
+                        var pts = new List<Point>();
+                        for (int x = r.Left, i = 0; x <= r.Right; x += 2, i++) pts.Add(new Point(x, r.Bottom - (i % 2 == 0 ? 1 : 3)));
+                        if (pts.Count > 1) g.DrawLines(wave, pts.ToArray());
+                    }
+                PaintPageBreaks(g, first, last);
+            }
+        }
+
+        void PaintPageBreaks(Graphics g, int first, int last)
+        {
+            using (Pen line = new Pen(Color.FromArgb(150, 150, 160)) { DashStyle = DashStyle.Dash })
+            using (Font f = new Font("Segoe UI", 7.5f))
+                for (int i = 1; i < PageStarts.Count; i++)
+                {
+                    if (PageStarts[i] < first || PageStarts[i] > last) continue;
+                    int y = GetPositionFromCharIndex(PageStarts[i]).Y - 1;
+                    g.DrawLine(line, 0, y, ClientSize.Width, y);
+                    string label = string.Format(PageLabel, i + 1);
+                    Size sz = TextRenderer.MeasureText(label, f);
+                    TextRenderer.DrawText(g, label, f, new Point(ClientSize.Width - sz.Width - 4, y - sz.Height), Color.Gray);
+                }
+        }
+
+        /// <summary>Die Rechtecke einer Markierung, eines je Bildschirmzeile.</summary>
+        IEnumerable<Rectangle> Spans(Graphics g, int[] mark, int first, int last, int len)
+        {
+            int start = Math.Max(0, mark[0]), end = Math.Min(len, mark[0] + mark[1]);
+            if (end <= start || end < first || start > last) yield break;
+            int lastLine = GetLineFromCharIndex(end - 1);
+            for (int line = GetLineFromCharIndex(start); line <= lastLine; line++)
+            {
+                int lineStart = GetFirstCharIndexFromLine(line), next = GetFirstCharIndexFromLine(line + 1);
+                int a = Math.Max(start, lineStart), b = next > 0 ? Math.Min(end, next) : end;
+                if (b <= a) continue;
+                Point pa = GetPositionFromCharIndex(a);
+                int xb;
+                if (b < len && (next < 0 || b < next)) xb = GetPositionFromCharIndex(b).X;
+                else xb = GetPositionFromCharIndex(b - 1).X + (int)(g.MeasureString(GetRange(b - 1, b), Font, PointF.Empty, StringFormat.GenericTypographic).Width * ZoomFactor);
+                int h = next > 0 ? GetPositionFromCharIndex(next).Y - pa.Y : 0;
+                if (h <= 0) h = (int)(Font.Height * ZoomFactor);
+                yield return new Rectangle(pa.X, pa.Y, Math.Max(2, xb - pa.X), h);
+            }
+        }
+
+        /// <summary>Bringt die Position in Sicht, ohne Einfügemarke und Markierung zu bewegen.</summary>
+        public void ScrollToPosition(int index)
+        {
+            if (native)
+            {
+                int top = NativeMethods.SendMessage(Handle, EM_GETFIRSTVISIBLELINE, IntPtr.Zero, IntPtr.Zero).ToInt32();
+                NativeMethods.SendMessage(Handle, EM_LINESCROLL, IntPtr.Zero, (IntPtr)(GetLineFromCharIndex(index) - top - 1));
+                return;
+            }
+            // Mono's box scrolls only to the caret: move it there and put the selection back.
+            int s = SelectionStart, l = SelectionLength;
+            Select(index, 0);
+            ScrollToCaret();
+            Select(s, l);
+        }
+
+        // ---- Absatzformat (PARAFORMAT2); Monos Box kennt weder Nummerierung noch Abstände ----
+
+        /// <summary>Nummerierung "1." der markierten Absätze.</summary>
+        public bool Numbered
+        {
+            get { return native && GetPara().wNumbering == PFN_ARABIC; }
+            set
+            {
+                if (!native) return;
+                PARAFORMAT2 pf = NewPara();
+                pf.dwMask = PFM_NUMBERING | PFM_NUMBERINGSTART | PFM_NUMBERINGSTYLE | PFM_NUMBERINGTAB | PFM_OFFSET;
+                if (value) { pf.wNumbering = PFN_ARABIC; pf.wNumberingStart = 1; pf.wNumberingStyle = PFNS_PERIOD; pf.wNumberingTab = 360; pf.dxOffset = 360; }
+                SetPara(pf);
+            }
+        }
+
+        /// <summary>Zeilenabstand als Vielfaches (1.0 = einfach).</summary>
+        public double LineSpacing
+        {
+            get
+            {
+                if (!native) return 1.0;
+                PARAFORMAT2 pf = GetPara();
+                switch (pf.bLineSpacingRule)
+                {
+                    case 1: return 1.5;
+                    case 2: return 2.0;
+                    case 5: return pf.dyLineSpacing / 20.0;
+                    default: return 1.0;
+                }
+            }
+        }
+
+        /// <summary>Abstand nach dem Absatz in Twips.</summary>
+        public int SpaceAfter { get { return native ? GetPara().dySpaceAfter : 0; } }
+
+        public void SetLineSpacing(double mult)
+        {
+            if (!native) return;
+            PARAFORMAT2 pf = NewPara();
+            pf.dwMask = PFM_LINESPACING;
+            // Rule 5: dyLineSpacing / 20 lines; rule 0: single spacing.
+            pf.bLineSpacingRule = (byte)(Math.Abs(mult - 1.0) < 0.01 ? 0 : 5);
+            pf.dyLineSpacing = (int)Math.Round(mult * 20);
+            SetPara(pf);
+        }
+
+        public void SetSpaceAfter(int twips)
+        {
+            if (!native) return;
+            PARAFORMAT2 pf = NewPara();
+            pf.dwMask = PFM_SPACEAFTER;
+            pf.dySpaceAfter = twips;
+            SetPara(pf);
+        }
+
+        static PARAFORMAT2 NewPara()
+        {
+            PARAFORMAT2 pf = new PARAFORMAT2 { rgxTabs = new int[32] };
+            pf.cbSize = Marshal.SizeOf(pf);
+            return pf;
+        }
+
+        PARAFORMAT2 GetPara()
+        {
+            PARAFORMAT2 pf = NewPara();
+            return Send(EM_GETPARAFORMAT, pf, true);
+        }
+
+        void SetPara(PARAFORMAT2 pf) { Send(EM_SETPARAFORMAT, pf, false); }
+
+        T Send<T>(int msg, T data, bool read) where T : struct
+        {
+            IntPtr p = Marshal.AllocHGlobal(Marshal.SizeOf(typeof(T)));
+            try
+            {
+                Marshal.StructureToPtr(data, p, false);
+                NativeMethods.SendMessage(Handle, msg, IntPtr.Zero, p);
+                return read ? (T)Marshal.PtrToStructure(p, typeof(T)) : data;
+            }
+            finally { Marshal.FreeHGlobal(p); }
+        }
+
+        // ---- Seiten: RichEdits EM_FORMATRANGE, ohne RichEdit ein einfacher Umbruch ----
+
+        /// <summary>
+        /// Setzt eine Seite ab start (Ränder und Seite in 1/100 Zoll) und zeichnet sie mit render;
+        /// liefert die erste Position, die nicht mehr auf der Seite steht.
+        /// </summary>
+        public int FormatRange(bool render, int start, Graphics g, Rectangle marginBounds, Rectangle pageBounds)
+        {
+            if (!native) return LayoutPage(render, start, g, marginBounds);
+            FORMATRANGE fr = new FORMATRANGE { rc = Twips(marginBounds), rcPage = Twips(pageBounds), cpMin = start, cpMax = -1 };
+            IntPtr hdc = g.GetHdc();
+            IntPtr p = Marshal.AllocHGlobal(Marshal.SizeOf(fr));
+            try
+            {
+                fr.hdc = fr.hdcTarget = hdc;
+                Marshal.StructureToPtr(fr, p, false);
+                return NativeMethods.SendMessage(Handle, EM_FORMATRANGE, (IntPtr)(render ? 1 : 0), p).ToInt32();
+            }
+            finally { Marshal.FreeHGlobal(p); g.ReleaseHdc(hdc); }
+        }
+
+        /// <summary>Gibt RichEdits zwischengespeichertes Seitenlayout frei.</summary>
+        public void EndFormat()
+        {
+            if (native) NativeMethods.SendMessage(Handle, EM_FORMATRANGE, IntPtr.Zero, IntPtr.Zero);
+        }
+
+        public int CountPages(Graphics g, Rectangle margins, Rectangle page)
+        {
+            return MeasurePageStarts(g, margins, page).Count;
+        }
+
+        /// <summary>Anfänge aller Seiten, beginnend mit 0.</summary>
+        public List<int> MeasurePageStarts(Graphics g, Rectangle margins, Rectangle page)
+        {
+            var starts = new List<int> { 0 };
+            try
+            {
+                int len = TextLength;
+                for (int pos = 0; ;)
+                {
+                    int next = FormatRange(false, pos, g, margins, page);
+                    if (next <= pos || next >= len) break;
+                    starts.Add(pos = next);
+                }
+            }
+            finally { EndFormat(); }
+            return starts;
+        }
+
+        /// <summary>Ohne RichEdit: die Absätze von RawText in der Schrift der Box am Rand umbrochen.</summary>
+        int LayoutPage(bool render, int start, Graphics g, Rectangle margins)
+        {
+            string text = RawText;
+            int pos = start;
+            GraphicsState state = g.Save();
+            // One unit is 1/100 inch on any device, the unit of the margins.
+            g.PageUnit = GraphicsUnit.Inch;
+            g.PageScale = 0.01f;
+            g.ResetTransform();
+            try
+            {
+                using (StringFormat sf = new StringFormat(StringFormat.GenericTypographic) { Trimming = StringTrimming.Word })
+                using (SolidBrush ink = new SolidBrush(ForeColor.IsEmpty || ForeColor == Color.White ? Color.Black : ForeColor))
+                {
+                    sf.FormatFlags &= ~StringFormatFlags.NoWrap;
+                    float lineH = Font.GetHeight(g), y = margins.Top;
+                    while (pos < text.Length)
+                    {
+                        if (y + lineH > margins.Bottom && y > margins.Top) break;   // page full
+                        int end = text.IndexOf('\r', pos);
+                        if (end < 0) end = text.Length;
+                        int chars = 0, lines;
+                        if (end > pos)
+                        {
+                            g.MeasureString(text.Substring(pos, end - pos), Font, new SizeF(margins.Width, lineH * 1.5f), sf, out chars, out lines);
+                            chars = Math.Max(1, Math.Min(chars, end - pos));
+                            if (render) g.DrawString(text.Substring(pos, chars).TrimEnd(), Font, ink, margins.Left, y, sf);
+                        }
+                        y += lineH;
+                        pos += chars;
+                        if (pos >= end) pos = end + 1;
+                    }
+                }
+            }
+            finally { g.Restore(state); }
+            return Math.Min(pos, text.Length);
+        }
+
+        static RECT Twips(Rectangle r)
+        {
+            // 1/100 inch to twips: 1440 / 100 = 14.4.
+            return new RECT { Left = (int)(r.Left * 14.4), Top = (int)(r.Top * 14.4), Right = (int)(r.Right * 14.4), Bottom = (int)(r.Bottom * 14.4) };
+        }
+
+        [StructLayout(LayoutKind.Sequential)]
+        struct RECT { public int Left, Top, Right, Bottom; }
+
+        [StructLayout(LayoutKind.Sequential)]
+        struct FORMATRANGE { public IntPtr hdc, hdcTarget; public RECT rc, rcPage; public int cpMin, cpMax; }
+
+        [StructLayout(LayoutKind.Sequential)]
+        struct GETTEXTEX { public int cb, flags, codepage; public IntPtr lpDefaultChar, lpUsedDefChar; }
+
+        [StructLayout(LayoutKind.Sequential)]
+        struct PARAFORMAT2
+        {
+            public int cbSize;
+            public int dwMask;
+            public short wNumbering, wEffects;
+            public int dxStartIndent, dxRightIndent, dxOffset;
+            public short wAlignment, cTabCount;
+            [MarshalAs(UnmanagedType.ByValArray, SizeConst = 32)] public int[] rgxTabs;
+            public int dySpaceBefore, dySpaceAfter, dyLineSpacing;
+            public short sStyle;
+            public byte bLineSpacingRule, bOutlineLevel;
+            public short wShadingWeight, wShadingStyle, wNumberingStart, wNumberingStyle, wNumberingTab, wBorderSpace, wBorderWidth, wBorders;
+        }
+    }
+}
