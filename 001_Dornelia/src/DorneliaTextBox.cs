@@ -1,8 +1,13 @@
 using System;
+using System.Collections;
 using System.Collections.Generic;
 using System.Drawing;
 using System.Drawing.Drawing2D;
+using System.IO;
+using System.Reflection;
 using System.Runtime.InteropServices;
+using System.Text;
+using System.Text.RegularExpressions;
 using System.Windows.Forms;
 
 namespace Dornelia
@@ -36,6 +41,21 @@ namespace Dornelia
         public SpellChecker Spell;
         public bool SpellEnabled = true;
 
+        static DorneliaTextBox()
+        {
+            // Mono's text layout keeps the fonts it found kerning in a static Hashtable and adds a
+            // font a second time when a line loses an empty first run while it is laid out, which
+            // throws from Line.RecalculateLine. A table that takes a repeated key lets it finish.
+            if (native) return;
+            FieldInfo f = typeof(RichTextBox).Assembly.GetType("System.Windows.Forms.Line").GetField("kerning_fonts", BindingFlags.NonPublic | BindingFlags.Static);
+            if (f != null) f.SetValue(null, new KeyTable());
+        }
+
+        class KeyTable : Hashtable
+        {
+            public override void Add(object key, object value) { this[key] = value; }
+        }
+
         static bool LoadRich50()
         {
             try { return NativeMethods.LoadLibrary("msftedit.dll") != IntPtr.Zero; }
@@ -48,6 +68,88 @@ namespace Dornelia
         protected override CreateParams CreateParams
         {
             get { CreateParams p = base.CreateParams; if (rich50) p.ClassName = "RICHEDIT50W"; return p; }
+        }
+
+        // ---- RTF: Monos Box braucht zwei Korrekturen ----
+
+        /// <summary>
+        /// Der Inhalt als RTF. Mono schreibt jedes Zeichen über U+00FF falsch als \'hex (etwa
+        /// \'2026 für …), das wird hier zu \uN?; und RTF, das vor dem Fenster der Box kommt,
+        /// würde Mono beim Anlegen des Fensters in der Schrift der Box neu formatieren.
+        /// </summary>
+        public new string Rtf
+        {
+            get { return native ? base.Rtf : FixMonoRtf(base.Rtf, Text); }
+            set
+            {
+                if (!native && !IsHandleCreated) DelayedFont.SetValue(this, false);
+                base.Rtf = value;
+            }
+        }
+
+        static readonly FieldInfo DelayedFont = typeof(TextBoxBase).GetField("delayed_font_or_color_change", BindingFlags.NonPublic | BindingFlags.Instance);
+
+        /// <summary>Die Zeichen über ASCII stehen in Monos RTF der Reihe nach als \'hex.</summary>
+        internal static string FixMonoRtf(string rtf, string text)
+        {
+            StringBuilder sb = new StringBuilder(rtf.Length + 64);
+            int next = 0;
+            for (int i = 0; i < rtf.Length; i++)
+            {
+                if (rtf[i] != '\\' || i + 1 >= rtf.Length) { sb.Append(rtf[i]); continue; }
+                if (rtf[i + 1] != '\'') { sb.Append(rtf, i, 2); i++; continue; }
+                while (next < text.Length && text[next] < 128) next++;
+                if (next >= text.Length) return rtf;
+                char c = text[next++];
+                string hex = ((int)c).ToString("X");
+                if (string.CompareOrdinal(rtf, i + 2, hex, 0, hex.Length) != 0) return rtf;
+                sb.Append(c <= 0xFF ? "\\'" + ((int)c).ToString("x2") : "\\u" + (short)c + "?");
+                i += 1 + hex.Length;
+            }
+            return sb.ToString();
+        }
+
+        /// <summary>Speichert als RTF wie Rtf (unter Mono also mit richtigen Sonderzeichen).</summary>
+        public new void SaveFile(string path, RichTextBoxStreamType type)
+        {
+            if (native || type != RichTextBoxStreamType.RichText) base.SaveFile(path, type);
+            else File.WriteAllText(path, Rtf, Encoding.ASCII);
+        }
+
+        /// <summary>
+        /// Wie bei RichEdit steht die Einfügemarke danach hinter dem eingefügten Text; Monos Box
+        /// lässt sie stehen, wenn sich dabei der Zeilenumbruch ändert.
+        /// </summary>
+        public new string SelectedText
+        {
+            get { return base.SelectedText; }
+            set
+            {
+                int start = SelectionStart, before = TextLength - SelectionLength;
+                base.SelectedText = value;
+                if (!native) Select(start + TextLength - before, 0);
+            }
+        }
+
+        /// <summary>
+        /// Fügt RTF an der Markierung ein. Mono setzt Absätze falsch ein, wenn die Zeile hinter der
+        /// Einfügemarke weitergeht (der Rest bleibt vorn, der letzte Absatz hängt an der nächsten
+        /// Zeile); ein Zeilenumbruch an der Einfügemarke vorweg bringt alles in die Reihenfolge.
+        /// </summary>
+        public new string SelectedRtf
+        {
+            get { return base.SelectedRtf; }
+            set
+            {
+                if (!native && SelectionStart + SelectionLength < TextLength && Regex.IsMatch(value, @"\\(par|row)(?![a-z])"))
+                {
+                    int at = SelectionStart;
+                    if (SelectionLength > 0) { base.SelectedText = ""; Select(at, 0); }
+                    base.SelectedText = "\n";
+                    Select(at, 0);
+                }
+                base.SelectedRtf = value;
+            }
         }
 
         // ---- Text mit einer Stelle je Zeichenposition ----
@@ -79,6 +181,16 @@ namespace Dornelia
             start = Math.Max(0, Math.Min(start, t.Length));
             end = Math.Max(start, Math.Min(end, t.Length));
             return t.Substring(start, end - start);
+        }
+
+        /// <summary>
+        /// Mono's box can throw while it still lays out a change (a stale line in
+        /// Document.ParagraphStart, seen from SelectionChanged); the alignment then reads as left.
+        /// </summary>
+        public new HorizontalAlignment SelectionAlignment
+        {
+            get { try { return base.SelectionAlignment; } catch (NullReferenceException) { return HorizontalAlignment.Left; } }
+            set { base.SelectionAlignment = value; }
         }
 
         // ---- Rechtschreibung ----
@@ -332,7 +444,7 @@ namespace Dornelia
                 using (SolidBrush ink = new SolidBrush(ForeColor.IsEmpty || ForeColor == Color.White ? Color.Black : ForeColor))
                 {
                     sf.FormatFlags &= ~StringFormatFlags.NoWrap;
-                    float lineH = Font.GetHeight(g), y = margins.Top;
+                    float lineH = Font.GetHeight(100f), y = margins.Top;   // at 100 dpi: in 1/100 inch
                     while (pos < text.Length)
                     {
                         if (y + lineH > margins.Bottom && y > margins.Top) break;   // page full
