@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Linq;
 using System.Windows.Forms;
 using Dornelia;
 using Xunit;
@@ -19,7 +20,7 @@ namespace Dil.Tests
             return dir;
         }
 
-        /// <summary>Points AppPaths at a new folder and returns it.</summary>
+        /// <summary>Points AppPaths at a new folder, puts Msg into test mode and returns the folder.</summary>
         public static string Profile(bool en = false)
         {
             string dir = NewDir();
@@ -29,18 +30,20 @@ namespace Dil.Tests
             Msg.Log.Clear();
             Msg.TestInputs.Clear();
             Msg.TestAnswer = DialogResult.Yes;
+            Msg.TestPassword = "Geheim123";
             L.En = en;
             Ui.Init();
             return dir;
         }
 
-        /// <summary>A shown main window on a fresh profile, with the welcome document open.</summary>
-        public static MainForm Start(bool en = false, List<string> files = null)
+        /// <summary>A shown main window on a fresh profile (or the current one), with the welcome document open.</summary>
+        public static MainForm Start(bool en = false, List<string> files = null, bool fresh = true, bool testMode = true)
         {
-            Profile(en);
+            if (fresh) Profile(en);
             Settings s = Settings.Load();
             s.Language = en ? "en" : "de";
-            var f = new MainForm(s, files ?? new List<string>()) { TestMode = true };
+            s.AutoUpdate = false;
+            var f = new MainForm(s, files ?? new List<string>()) { TestMode = testMode };
             f.Show();
             Pump();
             return f;
@@ -51,12 +54,71 @@ namespace Dil.Tests
             for (int i = 0; i < 5; i++) Application.DoEvents();
         }
 
+        /// <summary>Pumps events until the condition holds (or the time is up).</summary>
+        public static bool Until(Func<bool> condition, int ms = 8000)
+        {
+            DateTime end = DateTime.Now.AddMilliseconds(ms);
+            while (!condition())
+            {
+                if (DateTime.Now > end) return false;
+                Application.DoEvents();
+                System.Threading.Thread.Sleep(20);
+            }
+            return true;
+        }
+
         public static void Close(MainForm f)
         {
             foreach (Doc d in f.AllDocs()) d.Dirty = false;
             f.ForceClose();
             f.Dispose();
             Pump();
+        }
+
+        /// <summary>The menu or toolbar entry with this text, searched through all drop-downs.</summary>
+        public static ToolStripItem Item(ToolStripItemCollection items, string text)
+        {
+            foreach (ToolStripItem it in items)
+            {
+                if (it.Text == text) return it;
+                var dd = it as ToolStripDropDownItem;
+                ToolStripItem inner = dd == null ? null : Item(dd.DropDownItems, text);
+                if (inner != null) return inner;
+            }
+            return null;
+        }
+
+        /// <summary>Clicks the menu entry with this (translated) text.</summary>
+        public static void Menu(MainForm f, string text)
+        {
+            ToolStripItem it = Item(f.menu.Items, L.T(text));
+            Assert.True(it != null, "menu entry " + text);
+            it.PerformClick();
+            Pump();
+        }
+
+        public static IEnumerable<Control> All(Control root)
+        {
+            foreach (Control c in root.Controls)
+            {
+                yield return c;
+                foreach (Control d in All(c)) yield return d;
+            }
+        }
+
+        /// <summary>The button of the file browser's tool strip with this (translated) text.</summary>
+        public static ToolStripItem BrowserButton(MainForm f, string text)
+        {
+            return All(f.split.Panel1).OfType<ToolStrip>().Select(t => Item(t.Items, text)).First(x => x != null);
+        }
+
+        /// <summary>A file with text content in the documents folder.</summary>
+        public static string Dornelia(string name, string text, string password = null)
+        {
+            Directory.CreateDirectory(AppPaths.Docs);
+            string path = Path.Combine(AppPaths.Docs, name);
+            DorneliaFile.Save(path, new DocBuilder().P(text).Rtf(), text, null, password);
+            return path;
         }
     }
 }

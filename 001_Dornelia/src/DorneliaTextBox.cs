@@ -74,8 +74,9 @@ namespace Dornelia
 
         /// <summary>
         /// Der Inhalt als RTF. Mono schreibt jedes Zeichen über U+00FF falsch als \'hex (etwa
-        /// \'2026 für …), das wird hier zu \uN?; und RTF, das vor dem Fenster der Box kommt,
-        /// würde Mono beim Anlegen des Fensters in der Schrift der Box neu formatieren.
+        /// \'2026 für …), das wird hier zu \uN?, und hinter die letzte Zeile ein \par zu viel;
+        /// RTF, das vor dem Fenster der Box kommt, würde Mono beim Anlegen des Fensters in der
+        /// Schrift der Box neu formatieren.
         /// </summary>
         public new string Rtf
         {
@@ -92,6 +93,7 @@ namespace Dornelia
         /// <summary>Die Zeichen über ASCII stehen in Monos RTF der Reihe nach als \'hex.</summary>
         internal static string FixMonoRtf(string rtf, string text)
         {
+            rtf = Regex.Replace(rtf, @"\\par\s*\}\s*$", "}");
             StringBuilder sb = new StringBuilder(rtf.Length + 64);
             int next = 0;
             for (int i = 0; i < rtf.Length; i++)

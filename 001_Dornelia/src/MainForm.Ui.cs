@@ -180,7 +180,7 @@ namespace Dornelia
             btnSideComments = new ToolStripButton(L.T("Kommentare"));
             btnSideOutline.Click += delegate { ShowSide("outline"); };
             btnSideComments.Click += delegate { ShowSide("comments"); };
-            sideBar = new ToolStrip { GripStyle = ToolStripGripStyle.Hidden, Dock = DockStyle.Top };
+            sideBar = new ToolStrip { GripStyle = ToolStripGripStyle.Hidden, Dock = DockStyle.Top, LayoutStyle = ToolStripLayoutStyle.Flow };
             sideBar.Items.AddRange(new ToolStripItem[] { btnSideOutline, btnSideComments });
 
             outlineList = new ListBox { Dock = DockStyle.Fill, DrawMode = DrawMode.OwnerDrawFixed, ItemHeight = Ui.Px(24), BorderStyle = BorderStyle.None, IntegralHeight = false };
@@ -192,6 +192,8 @@ namespace Dornelia
             commentList.DrawItem += DrawComment;
             commentList.Resize += delegate { CommentListResized(); };
             commentList.DoubleClick += delegate { GoToComment(commentList.SelectedIndex); };
+            // The menu acts on the comment under the mouse.
+            commentList.MouseDown += (s, e) => { if (e.Button == MouseButtons.Right) commentList.SelectedIndex = commentList.IndexFromPoint(e.Location); };
             ContextMenuStrip cm = new ContextMenuStrip();
             cm.Items.AddRange(new ToolStripItem[] {
                 MI(L.T("Bearbeiten…"), () => EditComment(commentList.SelectedIndex)),

@@ -1,0 +1,118 @@
+using System.Collections.Generic;
+using System.Drawing;
+using System.IO;
+using System.Linq;
+using Dornelia;
+using Xunit;
+
+namespace Dil.Tests
+{
+    /// <summary>The editor control: raw text positions, page layout, spelling marks, RTF under Mono.</summary>
+    public class EditorTests
+    {
+        [Fact]
+        public void RawTextHasOnePositionPerCharacter()
+        {
+            MainForm f = TestApp.Start();
+            try
+            {
+                f.NewDocument();
+                DorneliaTextBox b = f.rtb;
+                b.SelectedText = "Erster Absatz\nZweiter\n\nVierter";
+                Assert.Equal("Erster Absatz\rZweiter\r\rVierter", b.RawText);
+                Assert.Equal(b.TextLength, b.RawText.Length);
+                Assert.Equal("Zweiter", b.GetRange(14, 21));
+                Assert.Equal("Vierter", b.GetRange(23, 999));
+                Assert.Equal("", b.GetRange(50, 60));
+                Assert.Equal("Erster", b.GetRange(-5, 6));
+            }
+            finally { TestApp.Close(f); }
+        }
+
+        [Fact]
+        public void LongTextIsLaidOutOnRisingPages()
+        {
+            MainForm f = TestApp.Start();
+            try
+            {
+                f.NewDocument();
+                DorneliaTextBox b = f.rtb;
+                for (int i = 1; i <= 160; i++) b.SelectedText = "Zeile " + i + " mit etwas Text, damit es mehrere Seiten werden.\n";
+                var page = new Rectangle(0, 0, 827, 1169);
+                var margins = new Rectangle(79, 79, 827 - 158, 1169 - 158);
+                List<int> starts;
+                using (Graphics g = b.CreateGraphics()) starts = b.MeasurePageStarts(g, margins, page);
+                Assert.Equal(0, starts[0]);
+                Assert.True(starts.Count >= 3);
+                for (int i = 1; i < starts.Count; i++) Assert.True(starts[i] > starts[i - 1]);
+                // Page by page to the end, drawn on a bitmap.
+                int pos = 0, pages = 0;
+                using (var bmp = new Bitmap(827, 1169))
+                using (Graphics g = Graphics.FromImage(bmp))
+                    while (pos < b.TextLength && pages < 50) { pos = b.FormatRange(true, pos, g, margins, page); pages++; }
+                Assert.Equal(b.TextLength, pos);
+                Assert.Equal(starts.Count, pages);
+            }
+            finally { TestApp.Close(f); }
+        }
+
+        [Fact]
+        public void PageViewShowsPageNumberOfCaret()
+        {
+            MainForm f = TestApp.Start();
+            try
+            {
+                f.NewDocument();
+                for (int i = 1; i <= 160; i++) f.rtb.SelectedText = "Zeile " + i + " mit etwas Text, damit es mehrere Seiten werden.\n";
+                f.TogglePageView();
+                f.rtb.Select(f.rtb.TextLength, 0);
+                f.UpdateStatus();
+                int n = f.rtb.PageStarts.Count;
+                Assert.True(n >= 3);
+                Assert.Equal("Seite " + n + " von " + n, f.lblPage.Text);
+                f.TogglePageView();
+                Assert.Empty(f.rtb.PageStarts);
+                Assert.False(f.lblPage.Visible);
+            }
+            finally { TestApp.Close(f); }
+        }
+
+        [Fact]
+        public void SpellErrorsAreMarkedAndFoundByPosition()
+        {
+            MainForm f = TestApp.Start();
+            try
+            {
+                f.NewDocument();
+                DorneliaTextBox b = f.rtb;
+                b.SelectedText = "Das ist ein Tesst mit Fehlren.";
+                b.RunSpellCheck();
+                Assert.Equal(new[] { "Tesst", "Fehlren" }, b.SpellErrors.Select(e => b.GetRange(e[0], e[0] + e[1])));
+                Assert.Equal(12, b.ErrorAt(14)[0]);
+                Assert.Null(b.ErrorAt(3));
+                b.SpellEnabled = false;
+                b.RunSpellCheck();
+                Assert.Empty(b.SpellErrors);
+            }
+            finally { TestApp.Close(f); }
+        }
+
+        [Fact]
+        public void SpecialCharactersSurviveSaveAndReopen()
+        {
+            MainForm f = TestApp.Start();
+            try
+            {
+                f.NewDocument();
+                string text = "„Anführung“ – Gedankenstrich … ☐ offen ☑ erledigt 5 € Grüße";
+                f.rtb.SelectedText = text;
+                f.cur.Path = Path.Combine(AppPaths.Docs, "Zeichen.dornelia");
+                Assert.True(f.SaveDocument(f.cur, false));
+                f.CloseTab(f.cur);
+                f.OpenDocument(Path.Combine(AppPaths.Docs, "Zeichen.dornelia"));
+                Assert.Equal(text, f.rtb.Text);
+            }
+            finally { TestApp.Close(f); }
+        }
+    }
+}
