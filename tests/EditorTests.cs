@@ -104,7 +104,7 @@ namespace Dil.Tests
             try
             {
                 f.NewDocument();
-                string text = "„Anführung“ – Gedankenstrich … ☐ offen ☑ erledigt 5 € Grüße";
+                string text = "„Anführung“ – Gedankenstrich … ☐ offen ☑ erledigt 5 € Grüße {NAME}\nPfad C:\\Temp\\neu {x} Ende}";
                 f.rtb.SelectedText = text;
                 f.cur.Path = Path.Combine(AppPaths.Docs, "Zeichen.dornelia");
                 Assert.True(f.SaveDocument(f.cur, false));

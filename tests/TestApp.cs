@@ -112,6 +112,40 @@ namespace Dil.Tests
             return All(f.split.Panel1).OfType<ToolStrip>().Select(t => Item(t.Items, text)).First(x => x != null);
         }
 
+        /// <summary>Calls a control's protected event method (OnMouseDown, OnKeyDown, OnDragDrop …) as Windows Forms does.</summary>
+        public static void Raise(Control c, string method, EventArgs e)
+        {
+            typeof(Control).GetMethod(method, System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).Invoke(c, new object[] { e });
+            Pump();
+        }
+
+        /// <summary>A control or menu of the window that it keeps in a private field.</summary>
+        public static T Field<T>(MainForm f, string name)
+        {
+            return (T)typeof(MainForm).GetField(name, System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).GetValue(f);
+        }
+
+        /// <summary>Acts on the dialog of type T as soon as it is shown (a modal dialog runs its own loop).</summary>
+        public static void WhenShown<T>(Action<T> act) where T : Form
+        {
+            var t = new Timer { Interval = 100 };
+            t.Tick += delegate
+            {
+                T form = Application.OpenForms.OfType<T>().FirstOrDefault(x => x.Visible);
+                if (form == null) return;
+                t.Stop();
+                t.Dispose();
+                act(form);
+            };
+            t.Start();
+        }
+
+        /// <summary>Clicks the dialog's button with this text.</summary>
+        public static void Press(Form dialog, string text)
+        {
+            All(dialog).OfType<Button>().First(b => b.Text == text).PerformClick();
+        }
+
         /// <summary>A file with text content in the documents folder.</summary>
         public static string Dornelia(string name, string text, string password = null)
         {

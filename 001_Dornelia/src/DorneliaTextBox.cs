@@ -90,25 +90,64 @@ namespace Dornelia
 
         static readonly FieldInfo DelayedFont = typeof(TextBoxBase).GetField("delayed_font_or_color_change", BindingFlags.NonPublic | BindingFlags.Instance);
 
-        /// <summary>Die Zeichen über ASCII stehen in Monos RTF der Reihe nach als \'hex.</summary>
+        /// <summary>
+        /// Berichtigt Monos RTF anhand des Texts der Box: die Zeichen über ASCII stehen dort der
+        /// Reihe nach als \'hex, Klammern und Backslashes am Ende eines Textstücks bleiben
+        /// unmaskiert (Mono maskiert nur so viele Zeichen, wie das Stück vorher lang war), und hinter
+        /// der letzten Zeile steht ein \par zu viel. Hinter Monos Kopf gibt es keine Gruppen mehr.
+        /// </summary>
         internal static string FixMonoRtf(string rtf, string text)
         {
+            const string Head = "Mono RichTextBox;}";
             rtf = Regex.Replace(rtf, @"\\par\s*\}\s*$", "}");
-            StringBuilder sb = new StringBuilder(rtf.Length + 64);
-            int next = 0;
-            for (int i = 0; i < rtf.Length; i++)
+            int body = rtf.IndexOf(Head, StringComparison.Ordinal), end = rtf.LastIndexOf('}');
+            if (body < 0 || end < body + Head.Length) return rtf;
+            body += Head.Length;
+            StringBuilder sb = new StringBuilder(rtf, 0, body, rtf.Length + 64);
+            int next = 0;   // position in text
+            for (int i = body; i < end; i++)
             {
-                if (rtf[i] != '\\' || i + 1 >= rtf.Length) { sb.Append(rtf[i]); continue; }
-                if (rtf[i + 1] != '\'') { sb.Append(rtf, i, 2); i++; continue; }
-                while (next < text.Length && text[next] < 128) next++;
-                if (next >= text.Length) return rtf;
-                char c = text[next++];
-                string hex = ((int)c).ToString("X");
-                if (string.CompareOrdinal(rtf, i + 2, hex, 0, hex.Length) != 0) return rtf;
-                sb.Append(c <= 0xFF ? "\\'" + ((int)c).ToString("x2") : "\\u" + (short)c + "?");
-                i += 1 + hex.Length;
+                char c = rtf[i], d = i + 1 < end ? rtf[i + 1] : ' ';
+                if (c == '\r' || c == '\n') sb.Append(c);
+                else if (c != '\\') { sb.Append(c == '{' || c == '}' ? "\\" + c : c.ToString()); next++; }
+                else if (d == '\'' || d == '\\' && i + 2 < end && rtf[i + 2] == '\'' && next < text.Length && text[next] >= 128)
+                {
+                    // In a piece with a brace or backslash Mono also doubles the backslash of \'.
+                    int at = d == '\'' ? i + 2 : i + 3;
+                    if (next >= text.Length) return rtf;
+                    char t = text[next++];
+                    string hex = ((int)t).ToString("X");
+                    if (string.CompareOrdinal(rtf, at, hex, 0, hex.Length) != 0) return rtf;
+                    sb.Append(t <= 0xFF ? "\\'" + ((int)t).ToString("x2") : "\\u" + (short)t + "?");
+                    i = at + hex.Length - 1;
+                }
+                else if (!char.IsLetter(d)) { sb.Append(c).Append(d); i++; next++; }
+                else if (next < text.Length && text[next] == '\\' && SameText(rtf, i, end, text, next)) { sb.Append("\\\\"); next++; }
+                else
+                {
+                    // A control word: letters, an optional number, one optional space.
+                    int j = i + 1;
+                    while (j < end && char.IsLetter(rtf[j])) j++;
+                    string word = rtf.Substring(i + 1, j - i - 1);
+                    if (j < end && (rtf[j] == '-' || char.IsDigit(rtf[j]))) for (j++; j < end && char.IsDigit(rtf[j]); j++) { }
+                    if (j < end && rtf[j] == ' ') j++;
+                    sb.Append(rtf, i, j - i);
+                    if (next < text.Length && (word == "par" && text[next] == '\n' || word == "tab" && text[next] == '\t')) next++;
+                    i = j - 1;
+                }
             }
-            return sb.ToString();
+            return sb.Append(rtf, end, rtf.Length - end).ToString();
+        }
+
+        /// <summary>Ob hinter dem Backslash bei i der Text ab dem Backslash bei next steht (dann ist er Text).</summary>
+        static bool SameText(string rtf, int i, int end, string text, int next)
+        {
+            for (int k = 1; i + k < end && next + k < text.Length; k++)
+            {
+                if (rtf[i + k] != text[next + k]) return false;
+                if (!char.IsLetter(rtf[i + k])) return true;
+            }
+            return true;
         }
 
         /// <summary>Speichert als RTF wie Rtf (unter Mono also mit richtigen Sonderzeichen).</summary>
