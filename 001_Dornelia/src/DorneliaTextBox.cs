@@ -474,18 +474,17 @@ namespace Dornelia
         {
             string text = RawText;
             int pos = start;
-            GraphicsState state = g.Save();
-            // One unit is 1/100 inch on any device, the unit of the margins.
-            g.PageUnit = GraphicsUnit.Inch;
-            g.PageScale = 0.01f;
-            g.ResetTransform();
-            try
+            // Measured on a bitmap of 100 dpi, where a pixel is 1/100 inch like the margins; drawn in
+            // the page unit of g, which is 1/100 inch on a printer.
+            using (Bitmap bmp = new Bitmap(1, 1))
             {
+                bmp.SetResolution(100, 100);
+                using (Graphics m = Graphics.FromImage(bmp))
                 using (StringFormat sf = new StringFormat(StringFormat.GenericTypographic) { Trimming = StringTrimming.Word })
                 using (SolidBrush ink = new SolidBrush(ForeColor.IsEmpty || ForeColor == Color.White ? Color.Black : ForeColor))
                 {
                     sf.FormatFlags &= ~StringFormatFlags.NoWrap;
-                    float lineH = Font.GetHeight(100f), y = margins.Top;   // at 100 dpi: in 1/100 inch
+                    float lineH = Font.GetHeight(m), y = margins.Top;
                     while (pos < text.Length)
                     {
                         if (y + lineH > margins.Bottom && y > margins.Top) break;   // page full
@@ -494,7 +493,7 @@ namespace Dornelia
                         int chars = 0, lines;
                         if (end > pos)
                         {
-                            g.MeasureString(text.Substring(pos, end - pos), Font, new SizeF(margins.Width, lineH * 1.5f), sf, out chars, out lines);
+                            m.MeasureString(text.Substring(pos, end - pos), Font, new SizeF(margins.Width, lineH * 1.5f), sf, out chars, out lines);
                             chars = Math.Max(1, Math.Min(chars, end - pos));
                             if (render) g.DrawString(text.Substring(pos, chars).TrimEnd(), Font, ink, margins.Left, y, sf);
                         }
@@ -504,7 +503,6 @@ namespace Dornelia
                     }
                 }
             }
-            finally { g.Restore(state); }
             return Math.Min(pos, text.Length);
         }
 
