@@ -34,6 +34,30 @@ namespace Dil.Tests
         }
 
         [Fact]
+        public void FollowerScrollsToTheWordAndLeavesTheSelection()
+        {
+            MainForm f = TestApp.Start();
+            try
+            {
+                f.NewDocument();
+                for (int i = 1; i <= 160; i++) f.rtb.SelectedText = "Zeile " + i + " mit etwas Text.\n";
+                int at = f.rtb.RawText.IndexOf("Zeile 150");
+                f.rtb.Select(at, 0);
+                f.ToggleSpeak();
+                f.rtb.Select(0, 2);
+                f.rtb.ScrollToPosition(0);
+                Assert.True(TestApp.Until(() => f.rtb.SpeakMark != null && f.rtb.SpeakMark[0] > at));
+                TestApp.Pump();
+                int y = f.rtb.GetPositionFromCharIndex(f.rtb.SpeakMark[0]).Y;
+                Assert.InRange(y, 0, f.rtb.ClientSize.Height - 20);
+                Assert.Equal(0, f.rtb.SelectionStart);
+                Assert.Equal(2, f.rtb.SelectionLength);
+                f.StopSpeak();
+            }
+            finally { TestApp.Close(f); }
+        }
+
+        [Fact]
         public void EmptyDocumentHasNothingToReadAndStopEndsReading()
         {
             MainForm f = TestApp.Start();

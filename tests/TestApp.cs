@@ -40,6 +40,8 @@ namespace Dil.Tests
         public static MainForm Start(bool en = false, List<string> files = null, bool fresh = true, bool testMode = true)
         {
             if (fresh) Profile(en);
+            // As on Dil's UI thread: events and awaits come back to this thread.
+            System.Threading.SynchronizationContext.SetSynchronizationContext(new WindowsFormsSynchronizationContext());
             Settings s = Settings.Load();
             s.Language = en ? "en" : "de";
             s.AutoUpdate = false;

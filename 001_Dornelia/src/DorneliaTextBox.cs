@@ -88,6 +88,7 @@ namespace Dornelia
             }
         }
 
+        static readonly FieldInfo VScroll = typeof(TextBoxBase).GetField("vscroll", BindingFlags.NonPublic | BindingFlags.Instance);
         static readonly FieldInfo DelayedFont = typeof(TextBoxBase).GetField("delayed_font_or_color_change", BindingFlags.NonPublic | BindingFlags.Instance);
 
         /// <summary>
@@ -295,7 +296,7 @@ namespace Dornelia
                     g.DrawLine(line, 0, y, ClientSize.Width, y);
                     string label = string.Format(PageLabel, i + 1);
                     Size sz = TextRenderer.MeasureText(label, f);
-                    TextRenderer.DrawText(g, label, f, new Point(ClientSize.Width - sz.Width - 4, y - sz.Height), Color.Gray);
+                    TextRenderer.DrawText(g, label, f, new Point(ClientSize.Width - sz.Width - SystemInformation.VerticalScrollBarWidth - 4, y - sz.Height), Color.Gray);
                 }
         }
 
@@ -329,11 +330,12 @@ namespace Dornelia
                 NativeMethods.SendMessage(Handle, EM_LINESCROLL, IntPtr.Zero, (IntPtr)(GetLineFromCharIndex(index) - top - 1));
                 return;
             }
-            // Mono's box scrolls only to the caret: move it there and put the selection back.
-            int s = SelectionStart, l = SelectionLength;
-            Select(index, 0);
-            ScrollToCaret();
-            Select(s, l);
+            // Mono's box scrolls by itself only to the caret; its vertical scroll bar (a field of
+            // TextBoxBase, in pixels) moves the view without it.
+            ScrollBar bar = VScroll.GetValue(this) as ScrollBar;
+            if (bar == null) return;
+            int y = bar.Value + GetPositionFromCharIndex(index).Y - Font.Height;
+            bar.Value = Math.Max(bar.Minimum, Math.Min(bar.Maximum - bar.LargeChange + 1, y));
         }
 
         // ---- Absatzformat (PARAFORMAT2); Monos Box kennt weder Nummerierung noch Abstände ----
