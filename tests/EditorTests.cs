@@ -98,7 +98,7 @@ namespace Dil.Tests
         }
 
         [Fact]
-        public void SpecialCharactersSurviveSaveAndReopen()
+        public void SpecialCharactersAndColoursSurviveSaveAndReopen()
         {
             MainForm f = TestApp.Start();
             try
@@ -106,11 +106,17 @@ namespace Dil.Tests
                 f.NewDocument();
                 string text = "„Anführung“ – Gedankenstrich … ☐ offen ☑ erledigt 5 € Grüße {NAME}\nPfad C:\\Temp\\neu {x} Ende}";
                 f.rtb.SelectedText = text;
+                f.rtb.Select(0, 11);
+                f.rtb.SelectionColor = Color.FromArgb(200, 30, 30);
                 f.cur.Path = Path.Combine(AppPaths.Docs, "Zeichen.dornelia");
                 Assert.True(f.SaveDocument(f.cur, false));
                 f.CloseTab(f.cur);
                 f.OpenDocument(Path.Combine(AppPaths.Docs, "Zeichen.dornelia"));
                 Assert.Equal(text, f.rtb.Text);
+                f.rtb.Select(2, 1);
+                Assert.Equal(Color.FromArgb(200, 30, 30).ToArgb(), f.rtb.SelectionColor.ToArgb());
+                f.rtb.Select(20, 1);
+                Assert.Equal(Color.Black.ToArgb(), f.rtb.SelectionColor.ToArgb());
             }
             finally { TestApp.Close(f); }
         }

@@ -49,6 +49,10 @@ namespace Dil.Tests
                 foreach (string b in new[] { "F", "K", "U", "S" }) TestApp.Item(f.tsMain.Items, b).PerformClick();
                 Font font = f.rtb.SelectionFont;
                 Assert.True(font.Bold && font.Italic && font.Underline && font.Strikeout);
+                ToolStripComboBox fontBox = f.tsMain.Items.OfType<ToolStripComboBox>().ElementAt(1);
+                string family = fontBox.Items.Cast<string>().First(x => x != f.rtb.SelectionFont.FontFamily.Name);
+                fontBox.SelectedIndex = fontBox.Items.IndexOf(family);
+                Assert.Equal(family, f.rtb.SelectionFont.FontFamily.Name);
                 ToolStripComboBox size = f.tsMain.Items.OfType<ToolStripComboBox>().Last();
                 size.SelectedIndex = size.Items.IndexOf("24");
                 Assert.Equal(24f, f.rtb.SelectionFont.Size);
@@ -56,6 +60,33 @@ namespace Dil.Tests
                 TestApp.Menu(f, "Formatierung &entfernen");
                 Assert.False(f.rtb.SelectionFont.Bold);
                 Assert.Equal(f.S.FontSize, f.rtb.SelectionFont.Size);
+            }
+            finally { TestApp.Close(f); }
+        }
+
+        [Fact]
+        public void ColoursComeFromTheColourDialog()
+        {
+            MainForm f = WithText("Wort");
+            try
+            {
+                foreach (string button in new[] { "A Farbe", "Marker" })
+                {
+                    f.rtb.SelectAll();
+                    TestApp.WhenShown("Color", d =>
+                    {
+                        // A colour of the dialog's palette, then OK.
+                        Control swatch = TestApp.All(d).Where(c => c.GetType().Name == "SmallColorControl").ElementAt(20);
+                        TestApp.Raise(swatch, "OnClick", EventArgs.Empty);
+                        TestApp.Press(d, "OK");
+                    });
+                    TestApp.Item(f.tsMain.Items, button).PerformClick();
+                }
+                Assert.NotEqual(Color.White.ToArgb(), f.rtb.SelectionBackColor.ToArgb());
+                // The text colour is kept in the document (Mono's RTF has no background colours).
+                RunFmt run = RtfReader.Parse(f.rtb.Rtf).AllParas().First().FirstFmt;
+                Assert.Equal(f.rtb.SelectionColor.ToArgb(), run.Color.ToArgb());
+                Assert.NotEqual(Color.Black.ToArgb(), run.Color.ToArgb());
             }
             finally { TestApp.Close(f); }
         }

@@ -94,7 +94,7 @@ namespace Dil.Tests
         }
 
         [Fact]
-        public void DroppedFileOpensInANewTab()
+        public void DroppedFileOpensAndDroppedImageIsInserted()
         {
             MainForm f = TestApp.Start();
             try
@@ -105,6 +105,12 @@ namespace Dil.Tests
                 TestApp.Raise(f, "OnDragDrop", new DragEventArgs(data, 0, 0, 0, DragDropEffects.Copy, DragDropEffects.Copy));
                 Assert.True(TestApp.Until(() => f.cur.Path == txt));
                 Assert.Equal("Hereingezogen", f.rtb.Text);
+                string png = Path.Combine(TestApp.NewDir(), "bild.png");
+                using (var bmp = new System.Drawing.Bitmap(20, 20)) bmp.Save(png, System.Drawing.Imaging.ImageFormat.Png);
+                f.rtb.Select(f.rtb.TextLength, 0);
+                TestApp.Raise(f.rtb, "OnDragDrop", new DragEventArgs(new DataObject(DataFormats.FileDrop, new[] { png }), 0, 0, 0, DragDropEffects.Copy, DragDropEffects.Copy));
+                Assert.True(TestApp.Until(() => f.rtb.TextLength > "Hereingezogen".Length));
+                Assert.Equal(txt, f.cur.Path);
             }
             finally { TestApp.Close(f); }
         }
@@ -133,6 +139,26 @@ namespace Dil.Tests
         }
 
         [Fact]
+        public void SaveAsWritesANewFile()
+        {
+            MainForm f = TestApp.Start();
+            try
+            {
+                string copy = Path.Combine(AppPaths.Docs, "Kopie");
+                TestApp.WhenShown("Save As", d =>
+                {
+                    TestApp.All(d).OfType<ComboBox>().Single(c => c.Text == "Willkommen").Text = copy;
+                    TestApp.Press(d, "Save");
+                });
+                TestApp.Menu(f, "Speichern &unter…");
+                Assert.Equal(copy + ".dornelia", f.cur.Path);
+                Assert.Contains("Erste Schritte", DorneliaFile.Read(copy + ".dornelia").Text);
+                Assert.True(File.Exists(Path.Combine(AppPaths.Docs, "Willkommen.dornelia")));
+            }
+            finally { TestApp.Close(f); }
+        }
+
+        [Fact]
         public void EarlierVersionOpensInNewTabOrIsRestored()
         {
             MainForm f = TestApp.Start();
@@ -145,13 +171,17 @@ namespace Dil.Tests
                 f.rtb.SelectAll();
                 f.rtb.SelectedText = "Zweite Fassung";
                 f.SaveDocument(f.cur, false);
+                string compared = null;
                 TestApp.WhenShown<HistoryDialog>(d =>
                 {
                     Assert.Single(TestApp.All(d).OfType<ListView>().Single().Items);
                     Assert.Equal("Erste Fassung", TestApp.All(d).OfType<DorneliaTextBox>().Single().Text);
+                    TestApp.WhenShown<DiffDialog>(c => { compared = TestApp.All(c).OfType<Label>().First().Text; c.Close(); });
+                    TestApp.Press(d, "Mit jetzt vergleichen");
                     TestApp.Press(d, "In neuem Tab öffnen");
                 });
                 TestApp.Menu(f, "&Frühere Versionen…");
+                Assert.Equal("1 Wörter neu (grün), 1 Wörter gelöscht (rot, durchgestrichen)", compared);
                 Assert.Equal("Erste Fassung", f.rtb.Text);
                 Assert.Equal("Text (alte Version)", f.cur.Name);
                 f.SelectDoc(f.AllDocs().First(d => d.Path != null && d.Path.EndsWith("Text.dornelia")));
@@ -181,6 +211,27 @@ namespace Dil.Tests
                 Assert.StartsWith("Gespeichert und mit AES-256 verschlüsselt.", Msg.Log.Last());
             }
             finally { TestApp.Close(f); }
+        }
+
+        [Fact]
+        public void PasswordProtectionIsRemoved()
+        {
+            MainForm f = TestApp.Start();
+            try
+            {
+                f.SetDocPassword();
+                Msg.Test = false;
+                TestApp.WhenShown<PasswordDialog>(d =>
+                {
+                    TestApp.WhenShown("Dil", m => TestApp.Press(m, "OK"));
+                    TestApp.Press(d, "Schutz entfernen");
+                });
+                f.SetDocPassword();
+                Msg.Test = true;
+                Assert.Null(f.cur.Password);
+                Assert.Contains("Erste Schritte", DorneliaFile.Read(f.cur.Path).Text);
+            }
+            finally { Msg.Test = true; TestApp.Close(f); }
         }
 
         [Fact]

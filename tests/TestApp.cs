@@ -142,6 +142,21 @@ namespace Dil.Tests
             t.Start();
         }
 
+        /// <summary>Acts on the window with this title (a common dialog or message box) once it is shown.</summary>
+        public static void WhenShown(string title, Action<Form> act)
+        {
+            var t = new Timer { Interval = 100 };
+            t.Tick += delegate
+            {
+                Form form = Application.OpenForms.Cast<Form>().FirstOrDefault(x => x.Visible && x.Text == title);
+                if (form == null) return;
+                t.Stop();
+                t.Dispose();
+                act(form);
+            };
+            t.Start();
+        }
+
         /// <summary>Clicks the dialog's button with this text.</summary>
         public static void Press(Form dialog, string text)
         {

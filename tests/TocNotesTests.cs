@@ -108,7 +108,13 @@ namespace Dil.Tests
                 Assert.EndsWith("Fußnoten\r¹ Note A\r² Note B\r³ Note C", all);
                 f.RenumberNotes(r, -1, null);
                 Assert.Equal(all, r.RawText);
-                r.Select(r.RawText.IndexOf("Note B"), 0);
+                r.Select(r.RawText.IndexOf("¹"), 2);
+                r.SelectedText = "";
+                f.cur.Path = System.IO.Path.Combine(AppPaths.Docs, "Noten.dornelia");
+                f.SaveDocument(f.cur, false);
+                Assert.StartsWith("Alpha Beta¹\u200B Gamma²\u200B", r.RawText);
+                Assert.EndsWith("Fußnoten\r¹ Note B\r² Note C", r.RawText);
+                r.Select(r.RawText.IndexOf("Note C"), 0);
                 Msg.TestInputs.Enqueue("falsch");
                 f.InsertFootnote();
                 Assert.Equal("Setze den Cursor in den Text, nicht in die Fußnoten.", Msg.Log.Last());

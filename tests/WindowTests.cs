@@ -78,6 +78,8 @@ namespace Dil.Tests
                 string secret = TestApp.Dornelia("Tagebuch.dornelia", "Geheimer Eintrag", "demo1234");
                 string txt = Path.Combine(AppPaths.Docs, "liste.txt");
                 File.WriteAllText(txt, "Brot\nMilch");
+                string docx = Path.Combine(AppPaths.Docs, "brief.docx");
+                DocxWriter.Write(new DocBuilder().P("Sehr geehrte Damen").Doc, docx, "Brief");
                 string bin = Path.Combine(AppPaths.Docs, "daten.bin");
                 File.WriteAllBytes(bin, new byte[] { 1, 0, 2 });
                 f.RefreshBrowser();
@@ -88,6 +90,8 @@ namespace Dil.Tests
                 Assert.DoesNotContain("Geheimer", f.previewBox.Text);
                 f.SelectInBrowser(txt);
                 Assert.Equal("Brot\r\nMilch", f.previewBox.Text);
+                f.SelectInBrowser(docx);
+                Assert.Equal("Word-Dokument\r\n\r\nSehr geehrte Damen", f.previewBox.Text);
                 f.SelectInBrowser(bin);
                 Assert.Equal("(keine Textvorschau)", f.previewBox.Text);
             }

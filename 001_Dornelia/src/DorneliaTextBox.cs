@@ -94,8 +94,9 @@ namespace Dornelia
         /// <summary>
         /// Berichtigt Monos RTF anhand des Texts der Box: die Zeichen über ASCII stehen dort der
         /// Reihe nach als \'hex, Klammern und Backslashes am Ende eines Textstücks bleiben
-        /// unmaskiert (Mono maskiert nur so viele Zeichen, wie das Stück vorher lang war), und hinter
-        /// der letzten Zeile steht ein \par zu viel. Hinter Monos Kopf gibt es keine Gruppen mehr.
+        /// unmaskiert (Mono maskiert nur so viele Zeichen, wie das Stück vorher lang war), die
+        /// Farbtabelle zählt ab 0, und hinter der letzten Zeile steht ein \par zu viel. Hinter Monos
+        /// Kopf gibt es keine Gruppen mehr.
         /// </summary>
         internal static string FixMonoRtf(string rtf, string text)
         {
@@ -104,7 +105,13 @@ namespace Dornelia
             int body = rtf.IndexOf(Head, StringComparison.Ordinal), end = rtf.LastIndexOf('}');
             if (body < 0 || end < body + Head.Length) return rtf;
             body += Head.Length;
+            // Mono counts its colour table from 0 and leaves out \cf0 at the start; RTF readers take
+            // \cf0 as the automatic colour: an empty first entry shifts Mono's colours by one.
+            int table = rtf.IndexOf("{\\colortbl ", StringComparison.Ordinal);
+            bool colors = table >= 0 && table < body;
+            if (colors) { rtf = rtf.Insert(table + 11, ";"); body++; end++; }
             StringBuilder sb = new StringBuilder(rtf, 0, body, rtf.Length + 64);
+            if (colors) sb.Append("\\cf1 ");
             int next = 0;   // position in text
             for (int i = body; i < end; i++)
             {
@@ -130,9 +137,12 @@ namespace Dornelia
                     int j = i + 1;
                     while (j < end && char.IsLetter(rtf[j])) j++;
                     string word = rtf.Substring(i + 1, j - i - 1);
+                    int number = j;
                     if (j < end && (rtf[j] == '-' || char.IsDigit(rtf[j]))) for (j++; j < end && char.IsDigit(rtf[j]); j++) { }
-                    if (j < end && rtf[j] == ' ') j++;
-                    sb.Append(rtf, i, j - i);
+                    int n;
+                    if (colors && word == "cf" && int.TryParse(rtf.Substring(number, j - number), out n)) sb.Append("\\cf").Append(n + 1);
+                    else sb.Append(rtf, i, j - i);
+                    if (j < end && rtf[j] == ' ') { sb.Append(' '); j++; }
                     if (next < text.Length && (word == "par" && text[next] == '\n' || word == "tab" && text[next] == '\t')) next++;
                     i = j - 1;
                 }
