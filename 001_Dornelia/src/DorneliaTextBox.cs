@@ -70,7 +70,7 @@ namespace Dornelia
             get { CreateParams p = base.CreateParams; if (rich50) p.ClassName = "RICHEDIT50W"; return p; }
         }
 
-        // ---- RTF: Monos Box braucht zwei Korrekturen ----
+        // ---- RTF, Einfügen und Einfügemarke: wo Monos Box von RichEdit abweicht ----
 
         /// <summary>
         /// Der Inhalt als RTF. Mono schreibt jedes Zeichen über U+00FF falsch als \'hex (etwa
@@ -165,7 +165,7 @@ namespace Dornelia
         public new void SaveFile(string path, RichTextBoxStreamType type)
         {
             if (native || type != RichTextBoxStreamType.RichText) base.SaveFile(path, type);
-            else File.WriteAllText(path, Rtf, Encoding.ASCII);
+            else File.WriteAllText(path, Rtf, Encoding.GetEncoding(1252));   // \ansicpg1252
         }
 
         /// <summary>
