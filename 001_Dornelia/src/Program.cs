@@ -18,11 +18,15 @@ namespace Dornelia
         [STAThread]
         internal static int Main(string[] args)
         {
-            // für den Installer: Dil.ico aus dem Logo (ohne Fenster, auch ohne Bildschirm)
-            if (args.Length >= 2 && args[0] == "--write-ico") { Logo.WriteIco(args[1]); return 0; }
-            Application.EnableVisualStyles();
-            Application.SetCompatibleTextRenderingDefault(false);
             bool quiet = args.Contains("--quiet");
+            // The icon for the installer and the quiet uninstall open no window (and need no display).
+            bool windowless = args.Length >= 2 && (args[0] == "--write-ico" || args[0] == "--uninstall-run" && quiet);
+            if (!windowless)
+            {
+                Application.EnableVisualStyles();
+                Application.SetCompatibleTextRenderingDefault(false);
+            }
+            if (args.Length >= 2 && args[0] == "--write-ico") { Logo.WriteIco(args[1]); return 0; }
             if (args.Length >= 1 && args[0] == "--uninstall") { Uninstaller.Start(quiet); return 0; }
             if (args.Length >= 2 && args[0] == "--uninstall-run") { Uninstaller.Run(args[1], quiet); return 0; }
             if (args.Length >= 2 && args[0] == "--selftest") return SelfTest.Run(args[1], args.Contains("--en"), args.Contains("--shots"));
