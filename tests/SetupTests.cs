@@ -110,7 +110,14 @@ namespace Dil.Tests
             using (var k = Registry.CurrentUser.CreateSubKey(@"Software\Classes\" + InstallHelper.ProgId + @"\shell\open\command"))
                 k.SetValue("", "\"" + exe + "\" \"%1\"");
 
-            Assert.Equal(0, Program.Main(new[] { "--uninstall-run", dir, "--quiet" }));
+            // As the uninstall entry starts it: its own process, which needs no display.
+            var psi = new ProcessStartInfo("mono", "\"" + Bin("Dil.exe") + "\" --uninstall-run \"" + dir + "\" --quiet") { UseShellExecute = false };
+            psi.EnvironmentVariables.Remove("DISPLAY");
+            using (Process p = Process.Start(psi))
+            {
+                Assert.True(p.WaitForExit(60000));
+                Assert.Equal(0, p.ExitCode);
+            }
 
             Assert.Equal(new[] { Path.Combine(dir, "Brief.dornelia") }, Directory.GetFiles(dir));
             Assert.False(InstallHelper.AssociationPointsTo(exe));
