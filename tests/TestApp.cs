@@ -10,6 +10,22 @@ using Xunit;
 
 namespace Dil.Tests
 {
+    /// <summary>
+    /// Posts to the thread that made it, as Windows Forms does on Dil's UI thread. (Mono's own
+    /// WindowsFormsSynchronizationContext posts to the first thread that used it, and xunit may
+    /// run each test on another thread.)
+    /// </summary>
+    sealed class UiThread : System.Threading.SynchronizationContext
+    {
+        readonly Control target = new Control();
+
+        public UiThread() { target.CreateControl(); }
+
+        public override void Post(System.Threading.SendOrPostCallback d, object state) { target.BeginInvoke(d, state); }
+
+        public override void Send(System.Threading.SendOrPostCallback d, object state) { target.Invoke(d, state); }
+    }
+
     /// <summary>Dil as SelfTest.Run starts it: test mode, its folders in a fresh temporary folder.</summary>
     static class TestApp
     {
@@ -41,7 +57,7 @@ namespace Dil.Tests
         {
             if (fresh) Profile(en);
             // As on Dil's UI thread: events and awaits come back to this thread.
-            System.Threading.SynchronizationContext.SetSynchronizationContext(new WindowsFormsSynchronizationContext());
+            System.Threading.SynchronizationContext.SetSynchronizationContext(new UiThread());
             Settings s = Settings.Load();
             s.Language = en ? "en" : "de";
             s.AutoUpdate = false;
