@@ -56,7 +56,7 @@ namespace Dil.Tests
                 ToolStripComboBox size = f.tsMain.Items.OfType<ToolStripComboBox>().Last();
                 size.SelectedIndex = size.Items.IndexOf("24");
                 Assert.Equal(24f, f.rtb.SelectionFont.Size);
-                Assert.True(TestApp.Item(f.tsMain.Items, "F").Selected || ((ToolStripButton)TestApp.Item(f.tsMain.Items, "F")).Checked);
+                Assert.True(((ToolStripButton)TestApp.Item(f.tsMain.Items, "F")).Checked);
                 TestApp.Menu(f, "Formatierung &entfernen");
                 Assert.False(f.rtb.SelectionFont.Bold);
                 Assert.Equal(f.S.FontSize, f.rtb.SelectionFont.Size);
