@@ -1,6 +1,7 @@
 using System;
 using System.Diagnostics;
 using System.IO;
+using System.Linq;
 using Dornelia;
 using Microsoft.Win32;
 using Xunit;
@@ -95,7 +96,7 @@ namespace Dil.Tests
         }
 
         [Fact]
-        public void UninstallRunRemovesProgramAndEntriesButKeepsDocuments()
+        public void UninstallFromTheLoneProgramRemovesProgramAndEntriesButKeepsDocuments()
         {
             TestApp.Profile();
             string dir = TestApp.NewDir();
@@ -110,14 +111,24 @@ namespace Dil.Tests
             using (var k = Registry.CurrentUser.CreateSubKey(@"Software\Classes\" + InstallHelper.ProgId + @"\shell\open\command"))
                 k.SetValue("", "\"" + exe + "\" \"%1\"");
 
-            // As the uninstall entry starts it: its own process, which needs no display.
-            var psi = new ProcessStartInfo("mono", "\"" + Bin("Dil.exe") + "\" --uninstall-run \"" + dir + "\" --quiet") { UseShellExecute = false };
+            // As the uninstall entry starts it: the installed Dil.exe alone, which needs no display,
+            // runs a copy of itself from the temp folder; that copy removes the program.
+            string temp = TestApp.NewDir(), copy = Path.Combine(temp, "DORNELIA-Deinstallation.exe");
+            var psi = new ProcessStartInfo("mono", "\"" + exe + "\" --uninstall --quiet") { UseShellExecute = false };
             psi.EnvironmentVariables.Remove("DISPLAY");
+            psi.EnvironmentVariables["TMPDIR"] = temp;
             using (Process p = Process.Start(psi))
             {
                 Assert.True(p.WaitForExit(60000));
                 Assert.Equal(0, p.ExitCode);
             }
+            Assert.True(File.Exists(copy));
+            // Mono waits only for its own children: the copy has ended when no command line names it.
+            Assert.True(TestApp.Until(() => !Directory.GetDirectories("/proc").Any(d =>
+            {
+                try { return File.ReadAllText(Path.Combine(d, "cmdline")).Contains(copy); }
+                catch (IOException) { return false; }
+            }), 60000));
 
             Assert.Equal(new[] { Path.Combine(dir, "Brief.dornelia") }, Directory.GetFiles(dir));
             Assert.False(InstallHelper.AssociationPointsTo(exe));

@@ -20,7 +20,7 @@ namespace Dornelia
         {
             bool quiet = args.Contains("--quiet");
             // The icon for the installer and the quiet uninstall open no window (and need no display).
-            bool windowless = args.Length >= 2 && (args[0] == "--write-ico" || args[0] == "--uninstall-run" && quiet);
+            bool windowless = args.Length >= 2 && (args[0] == "--write-ico" || args[0].StartsWith("--uninstall") && quiet);
             if (!windowless)
             {
                 Application.EnableVisualStyles();

@@ -1,7 +1,8 @@
 // Stand-in for System.Speech (speech synthesis), which Mono does not have. It is not the
 // framework's assembly: it holds only the members Dil calls. It walks the text word by word and
 // reports each word as the real synthesizer does, but no sound comes out (there is no audio
-// device). Dil references it only off Windows; on Windows it uses the framework's System.Speech.
+// device). Off Windows it is compiled into Dil.exe, so that a copy of Dil.exe alone starts; on
+// Windows Dil uses the framework's System.Speech.
 using System.Collections.Generic;
 using System.Collections.ObjectModel;
 using System.ComponentModel;
