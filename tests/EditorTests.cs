@@ -1,5 +1,6 @@
 using System.Collections.Generic;
 using System.Drawing;
+using System.Drawing.Printing;
 using System.IO;
 using System.Linq;
 using Dornelia;
@@ -70,6 +71,14 @@ namespace Dil.Tests
                 int n = f.rtb.PageStarts.Count;
                 Assert.True(n >= 3);
                 Assert.Equal("Seite " + n + " von " + n, f.lblPage.Text);
+                // At a wide margin too, as many pages as the print preview has.
+                f.S.MarginMm = 60;
+                f.RecalcPages();
+                PrintDocument pd = f.NewPrintDoc();
+                var preview = new PreviewPrintController();
+                pd.PrintController = preview;
+                pd.Print();
+                Assert.Equal(preview.GetPreviewPageInfo().Length, f.rtb.PageStarts.Count);
                 f.TogglePageView();
                 Assert.Empty(f.rtb.PageStarts);
                 Assert.False(f.lblPage.Visible);

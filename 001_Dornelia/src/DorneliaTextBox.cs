@@ -439,7 +439,9 @@ namespace Dornelia
         /// </summary>
         public int FormatRange(bool render, int start, Graphics g, Rectangle marginBounds, Rectangle pageBounds)
         {
-            if (!native) return LayoutPage(render, start, g, marginBounds);
+            // Mono's PageSettings.Bounds is already the area inside the margins, with the margins as
+            // its origin; a page handed in so is that area.
+            if (!native) return LayoutPage(render, start, g, pageBounds.Location.IsEmpty ? marginBounds : pageBounds);
             FORMATRANGE fr = new FORMATRANGE { rc = Twips(marginBounds), rcPage = Twips(pageBounds), cpMin = start, cpMax = -1 };
             IntPtr hdc = g.GetHdc();
             IntPtr p = Marshal.AllocHGlobal(Marshal.SizeOf(fr));
