@@ -87,6 +87,32 @@ namespace Dil.Tests
         }
 
         [Fact]
+        public void CopiedParagraphsArePastedInOrderAtTheEndInALineAndOverASelection()
+        {
+            MainForm f = TestApp.Start();
+            try
+            {
+                f.NewDocument();
+                DorneliaTextBox b = f.rtb;
+                const string two = "Erste Zeile\nZweite Zeile\n";
+                b.SelectedText = two;
+                TestApp.Menu(f, "Alles &markieren");
+                TestApp.Menu(f, "&Kopieren");
+                b.Select(b.TextLength, 0);
+                TestApp.Menu(f, "&Einfügen");
+                Assert.Equal(two + two, b.Text);
+                Assert.Equal(b.TextLength, b.SelectionStart);
+                b.Select(5, 0);
+                TestApp.Menu(f, "&Einfügen");
+                Assert.Equal("Erste" + two + " Zeile\n" + two.Substring(12) + two, b.Text);
+                b.Select(5, 12);
+                TestApp.Menu(f, "&Einfügen");
+                Assert.Equal("Erste" + two + "Zweite Zeile\n" + " Zeile\n" + two.Substring(12) + two, b.Text);
+            }
+            finally { TestApp.Close(f); }
+        }
+
+        [Fact]
         public void SpellErrorsAreMarkedAndFoundByPosition()
         {
             MainForm f = TestApp.Start();

@@ -62,7 +62,7 @@ namespace Dil.Tests
                 TestApp.Dornelia("Tagebuch.dornelia", "Geheimnisse", "demo1234");
                 File.WriteAllText(Path.Combine(AppPaths.Docs, "liste.txt"), "Nichts hier");
                 Directory.CreateDirectory(Path.Combine(AppPaths.Docs, "Unter"));
-                File.WriteAllText(Path.Combine(AppPaths.Docs, "Unter", "notiz.md"), "Auch Geheimnisse");
+                File.WriteAllText(Path.Combine(AppPaths.Docs, "Unter", "notiz.md"), "Auch Geheimnisse\n");
                 SearchDialog sd = f.ShowSearch();
                 sd.Query = "geheimnisse";
                 sd.Search();
@@ -74,6 +74,13 @@ namespace Dil.Tests
                 TestApp.Raise(lv, "OnDoubleClick", System.EventArgs.Empty);
                 Assert.EndsWith("Willkommen.dornelia", f.cur.Path);
                 Assert.Equal("Geheimnisse", f.rtb.SelectedText);
+                hit = lv.Items.Cast<ListViewItem>().First(i => i.Text == "notiz.md");
+                hit.Selected = true;
+                TestApp.Raise(lv, "OnDoubleClick", System.EventArgs.Empty);
+                Assert.Equal("Geheimnisse", f.rtb.SelectedText);
+                // The caret into the empty last line, as a click there puts it.
+                f.rtb.Select(f.rtb.TextLength, 0);
+                Assert.Equal("Zeile 2, Spalte 1", f.lblPos.Text);
                 sd.Close();
             }
             finally { TestApp.Close(f); }

@@ -94,14 +94,23 @@ namespace Dil.Tests
         [Fact]
         public void AlignmentFromButtonAndMenu()
         {
-            MainForm f = WithText("Mitte");
+            MainForm f = WithText("Links\nMitte\nRechts");
             try
             {
+                f.rtb.Select(8, 0);
                 TestApp.Item(f.tsMain.Items, "≡").PerformClick();
                 Assert.Equal(HorizontalAlignment.Center, f.rtb.SelectionAlignment);
+                f.rtb.Select(14, 0);
                 TestApp.Menu(f, "&Rechtsbündig");
                 Assert.Equal(HorizontalAlignment.Right, f.rtb.SelectionAlignment);
                 Assert.Equal("center", RtfReader.Parse(new DocBuilder().P("x", null, "center").Rtf()).AllParas().First().Align);
+                // Saved and opened again, each paragraph keeps its alignment.
+                f.cur.Path = Path.Combine(AppPaths.Docs, "Ausrichtung.dornelia");
+                Assert.True(f.SaveDocument(f.cur, false));
+                f.CloseTab(f.cur);
+                f.OpenDocument(Path.Combine(AppPaths.Docs, "Ausrichtung.dornelia"));
+                Assert.Equal(new[] { HorizontalAlignment.Left, HorizontalAlignment.Center, HorizontalAlignment.Right },
+                    new[] { 2, 8, 14 }.Select(i => { f.rtb.Select(i, 0); return f.rtb.SelectionAlignment; }).ToArray());
             }
             finally { TestApp.Close(f); }
         }

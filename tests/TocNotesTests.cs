@@ -51,6 +51,31 @@ namespace Dil.Tests
         }
 
         [Fact]
+        public void ContentsInsertedAtTheEndKeepTheTextTypedUnderThem()
+        {
+            MainForm f = TestApp.Start();
+            try
+            {
+                f.NewDocument();
+                DorneliaTextBox r = f.rtb;
+                r.SelectedText = "Anfang\nErster Absatz.\nSchluss\nLetzter Absatz.";
+                foreach (string h in new[] { "Anfang", "Schluss" })
+                {
+                    r.Select(r.RawText.IndexOf(h), 0);
+                    f.ApplyParaStyle("Überschrift 1");
+                }
+                r.Select(r.TextLength, 0);
+                f.InsertToc();
+                Assert.EndsWith("Letzter Absatz.\rInhaltsverzeichnis\rAnfang\t1\rSchluss\t1\r\r", r.RawText);
+                r.Select(r.TextLength, 0);
+                r.SelectedText = "Darunter getippt.";
+                f.InsertToc();
+                Assert.EndsWith("\rSchluss\t1\r\rDarunter getippt.", r.RawText);
+            }
+            finally { TestApp.Close(f); }
+        }
+
+        [Fact]
         public void HandEditedContentsStayUntilInsertedAgain()
         {
             MainForm f = TwoChapters();

@@ -74,13 +74,14 @@ namespace Dornelia
 
         /// <summary>
         /// Der Inhalt als RTF. Mono schreibt jedes Zeichen über U+00FF falsch als \'hex (etwa
-        /// \'2026 für …), das wird hier zu \uN?, und hinter die letzte Zeile ein \par zu viel;
-        /// RTF, das vor dem Fenster der Box kommt, würde Mono beim Anlegen des Fensters in der
+        /// \'2026 für …), das wird hier zu \uN?, hinter die letzte Zeile ein \par zu viel und
+        /// keine Ausrichtung der Absätze (die schreibt FixMonoRtf aus der Box); RTF, das vor dem
+        /// Fenster der Box kommt, würde Mono beim Anlegen des Fensters in der
         /// Schrift der Box neu formatieren.
         /// </summary>
         public new string Rtf
         {
-            get { return native ? base.Rtf : FixMonoRtf(base.Rtf, Text); }
+            get { return native ? base.Rtf : FixMonoRtf(base.Rtf, Text, Alignments()); }
             set
             {
                 if (!native && !IsHandleCreated) DelayedFont.SetValue(this, false);
@@ -88,6 +89,8 @@ namespace Dornelia
             }
         }
 
+        static readonly FieldInfo MonoDocument = typeof(TextBoxBase).GetField("document", BindingFlags.NonPublic | BindingFlags.Instance);
+        static readonly FieldInfo SelLength = typeof(TextBoxBase).GetField("selection_length", BindingFlags.NonPublic | BindingFlags.Instance);
         static readonly FieldInfo VScroll = typeof(TextBoxBase).GetField("vscroll", BindingFlags.NonPublic | BindingFlags.Instance);
         static readonly FieldInfo DelayedFont = typeof(TextBoxBase).GetField("delayed_font_or_color_change", BindingFlags.NonPublic | BindingFlags.Instance);
 
@@ -96,14 +99,16 @@ namespace Dornelia
         /// Reihe nach als \'hex, Klammern und Backslashes am Ende eines Textstücks bleiben
         /// unmaskiert (Mono maskiert nur so viele Zeichen, wie das Stück vorher lang war), die
         /// Farbtabelle zählt ab 0, und hinter der letzten Zeile steht ein \par zu viel. Hinter Monos
-        /// Kopf gibt es keine Gruppen mehr.
+        /// Kopf gibt es keine Gruppen mehr. align (je Absatz, oder null) setzt die Ausrichtung.
         /// </summary>
-        internal static string FixMonoRtf(string rtf, string text)
+        internal static string FixMonoRtf(string rtf, string text, List<HorizontalAlignment> align = null)
         {
             const string Head = "Mono RichTextBox;}";
+            int body = rtf.IndexOf(Head, StringComparison.Ordinal);
+            if (body < 0) return rtf;
             rtf = Regex.Replace(rtf, @"\\par\s*\}\s*$", "}");
-            int body = rtf.IndexOf(Head, StringComparison.Ordinal), end = rtf.LastIndexOf('}');
-            if (body < 0 || end < body + Head.Length) return rtf;
+            int end = rtf.LastIndexOf('}');
+            if (end < body + Head.Length) return rtf;
             body += Head.Length;
             // Mono counts its colour table from 0 and leaves out \cf0 at the start; RTF readers take
             // \cf0 as the automatic colour: an empty first entry shifts Mono's colours by one.
@@ -112,7 +117,8 @@ namespace Dornelia
             if (colors) { rtf = rtf.Insert(table + 11, ";"); body++; end++; }
             StringBuilder sb = new StringBuilder(rtf, 0, body, rtf.Length + 64);
             if (colors) sb.Append("\\cf1 ");
-            int next = 0;   // position in text
+            int next = 0, para = 0;   // position in text, paragraph
+            HorizontalAlignment current = HorizontalAlignment.Left;
             for (int i = body; i < end; i++)
             {
                 char c = rtf[i], d = i + 1 < end ? rtf[i + 1] : ' ';
@@ -142,12 +148,41 @@ namespace Dornelia
                     int n;
                     if (colors && word == "cf" && int.TryParse(rtf.Substring(number, j - number), out n)) sb.Append("\\cf").Append(n + 1);
                     else sb.Append(rtf, i, j - i);
+                    // Mono writes one \pard at the start; the alignment carries over each \par.
+                    if (align != null && (word == "pard" || word == "par" && next < text.Length && text[next] == '\n'))
+                    {
+                        if (word == "pard") current = HorizontalAlignment.Left; else para++;
+                        if (para < align.Count && align[para] != current)
+                        {
+                            current = align[para];
+                            sb.Append(current == HorizontalAlignment.Center ? "\\qc" : current == HorizontalAlignment.Right ? "\\qr" : "\\ql");
+                        }
+                    }
                     if (j < end && rtf[j] == ' ') { sb.Append(' '); j++; }
                     if (next < text.Length && (word == "par" && text[next] == '\n' || word == "tab" && text[next] == '\t')) next++;
                     i = j - 1;
                 }
             }
             return sb.Append(rtf, end, rtf.Length - end).ToString();
+        }
+
+        /// <summary>Die Ausrichtung jedes Absatzes aus Monos Zeilen, die sie halten (ein Absatz endet mit '\n').</summary>
+        List<HorizontalAlignment> Alignments()
+        {
+            object doc = MonoDocument.GetValue(this);
+            MethodInfo getLine = doc.GetType().GetMethod("GetLine", BindingFlags.NonPublic | BindingFlags.Public | BindingFlags.Instance);
+            FieldInfo text = getLine.ReturnType.GetField("text", BindingFlags.NonPublic | BindingFlags.Instance);
+            FieldInfo alignment = getLine.ReturnType.GetField("alignment", BindingFlags.NonPublic | BindingFlags.Instance);
+            var list = new List<HorizontalAlignment>();
+            bool start = true;
+            for (int i = 1, lines = GetLineFromCharIndex(TextLength) + 1; i <= lines; i++)
+            {
+                object line = getLine.Invoke(doc, new object[] { i });
+                if (start) list.Add((HorizontalAlignment)alignment.GetValue(line));
+                StringBuilder t = (StringBuilder)text.GetValue(line);
+                start = t.Length > 0 && t[t.Length - 1] == '\n';
+            }
+            return list;
         }
 
         /// <summary>Ob hinter dem Backslash bei i der Text ab dem Backslash bei next steht (dann ist er Text).</summary>
@@ -186,22 +221,71 @@ namespace Dornelia
         /// <summary>
         /// Fügt RTF an der Markierung ein. Mono setzt Absätze falsch ein, wenn die Zeile hinter der
         /// Einfügemarke weitergeht (der Rest bleibt vorn, der letzte Absatz hängt an der nächsten
-        /// Zeile); ein Zeilenumbruch an der Einfügemarke vorweg bringt alles in die Reihenfolge.
+        /// Zeile); ein Zeilenumbruch an der Einfügemarke vorweg bringt alles in die Reihenfolge. Am
+        /// Ende des Texts lässt Mono die Einfügemarke ein Zeichen zu früh stehen oder scheitert in
+        /// der leeren letzten Zeile: dort kommt das RTF vor eine Hilfszeile, die danach wieder geht.
         /// </summary>
         public new string SelectedRtf
         {
             get { return base.SelectedRtf; }
             set
             {
-                if (!native && SelectionStart + SelectionLength < TextLength && Regex.IsMatch(value, @"\\(par|row)(?![a-z])"))
+                int at = SelectionStart;
+                bool end = false;
+                if (!native)
                 {
-                    int at = SelectionStart;
                     if (SelectionLength > 0) { base.SelectedText = ""; Select(at, 0); }
-                    base.SelectedText = "\n";
-                    Select(at, 0);
+                    end = at == TextLength;
+                    if (end) { base.SelectedText = "\n "; Select(at, 0); }
+                    if (Regex.IsMatch(value, @"\\(par|row)(?![a-z])")) { base.SelectedText = "\n"; Select(at, 0); }
                 }
                 base.SelectedRtf = value;
+                if (end) { int caret = SelectionStart; Select(TextLength - 2, 2); base.SelectedText = ""; Select(caret, 0); }
             }
+        }
+
+        /// <summary>
+        /// Fügt die Zwischenablage ein. Unter Mono nimmt RTF den Weg über SelectedRtf; RTF aus
+        /// Monos eigener Box wird dabei berichtigt wie Rtf.
+        /// </summary>
+        public new void Paste()
+        {
+            IDataObject clip = native ? null : Clipboard.GetDataObject();
+            if (clip == null || !clip.GetDataPresent(DataFormats.Rtf)) { base.Paste(); return; }
+            SelectedRtf = FixMonoRtf((string)clip.GetData(DataFormats.Rtf), clip.GetData(DataFormats.Text) as string ?? "");
+        }
+
+        /// <summary>
+        /// Markiert alles. Monos Box markiert nichts, wenn der Text mit einem Zeilenumbruch endet und
+        /// die Markierung in der leeren letzten Zeile steht; vom Anfang aus markiert sie alles.
+        /// </summary>
+        public new void SelectAll()
+        {
+            if (!native) Select(0, 0);
+            base.SelectAll();
+        }
+
+        /// <summary>Unter Mono gehen Strg+A, Strg+V und Umschalt+Einfg über SelectAll und Paste dieser Box.</summary>
+        protected override bool ProcessCmdKey(ref Message msg, Keys keyData)
+        {
+            if (!native && ShortcutsEnabled)
+            {
+                if (keyData == (Keys.Control | Keys.A)) { SelectAll(); return true; }
+                if (!ReadOnly && (keyData == (Keys.Control | Keys.V) || keyData == (Keys.Shift | Keys.Insert))) { Paste(); return true; }
+            }
+            return base.ProcessCmdKey(ref msg, keyData);
+        }
+
+        /// <summary>
+        /// Mono merkt sich die Länge der letzten Markierung auch dann noch, wenn die Markierung
+        /// (etwa durch einen Klick) leer geworden ist; SelectionFont liest dann hinter der
+        /// Einfügemarke und scheitert in der leeren letzten Zeile. Eine leere Markierung hat hier
+        /// die Länge 0, wie bei RichEdit.
+        /// </summary>
+        protected override void OnSelectionChanged(EventArgs e)
+        {
+            if (!native && base.SelectionLength == 0) SelLength.SetValue(this, -1);
+            base.OnSelectionChanged(e);
         }
 
         // ---- Text mit einer Stelle je Zeichenposition ----
