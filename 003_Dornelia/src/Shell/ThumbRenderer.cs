@@ -73,10 +73,12 @@ namespace Dornelia.Shell
                             var measured = g.MeasureString(line, font, (int)inner.Width);
                             float h = Math.Min(measured.Height, inner.Bottom - y);
                             // h is clipped to the space left. Once that is under 90% of a line the
-                            // loop stops, so no half-cut line is drawn.
+                            // loop stops; LineLimit draws only the lines that fit whole, so no
+                            // half-cut line is drawn.
                             if (h < font.Height * 0.9f) break;  // no room for a full line
                             using (var b = new SolidBrush(heading ? Color.FromArgb(30, 90, 200) : Color.FromArgb(60, 60, 60)))
-                                g.DrawString(line, font, b, new RectangleF(inner.X, y, inner.Width, h));
+                            using (var sf = new StringFormat(StringFormatFlags.LineLimit))
+                                g.DrawString(line, font, b, new RectangleF(inner.X, y, inner.Width, h), sf);
                             y += h + f * 0.3f;
                         }
                         // Only the first non-blank line is styled as the heading.
