@@ -177,11 +177,13 @@ namespace Dornelia
                     e.Graphics.FillPath(logoBg, path);
                 }
                 Brand.DrawLogo(e.Graphics, 30 * scale, 27 * scale, 52 * scale);
-                TextRenderer.DrawText(e.Graphics, "Dil", new Font("Segoe UI", 22, FontStyle.Bold),
-                    new Point((int)(104 * scale), (int)(18 * scale)), Color.White);
-                TextRenderer.DrawText(e.Graphics, T("Version ", "Version ") + SetupProgram.Version + "  ·  " +
-                    T("ein Programm von ", "a program by ") + SetupProgram.Studio,
-                    new Font("Segoe UI", 10), new Point((int)(103 * scale), (int)(62 * scale)), Color.FromArgb(230, 235, 255));
+                using (var title = new Font("Segoe UI", 22, FontStyle.Bold))
+                    TextRenderer.DrawText(e.Graphics, "Dil", title,
+                        new Point((int)(104 * scale), (int)(18 * scale)), Color.White);
+                using (var line = new Font("Segoe UI", 10))
+                    TextRenderer.DrawText(e.Graphics, T("Version ", "Version ") + SetupProgram.Version + "  ·  " +
+                        T("ein Programm von ", "a program by ") + SetupProgram.Studio,
+                        line, new Point((int)(103 * scale), (int)(62 * scale)), Color.FromArgb(230, 235, 255));
             };
 
             Label lead = new Label
@@ -414,7 +416,8 @@ namespace Dornelia
                 if (source == null)
                 {
                     using (var s = System.Reflection.Assembly.GetExecutingAssembly().GetManifestResourceStream("logo.png"))
-                        source = new System.Drawing.Bitmap(s);
+                    using (var read = new System.Drawing.Bitmap(s))
+                        source = new System.Drawing.Bitmap(read);   // a copy, free of the stream
                 }
                 return source;
             }
