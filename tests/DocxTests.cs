@@ -42,6 +42,8 @@ namespace Dil.Tests
                 Assert.Equal("Das ist der Text.", back.AllParas().Last().PlainText);
                 f.OpenDocument(docx);
                 Assert.Equal("Mein Bericht\nDas ist der Text.", f.rtb.Text);
+                // RTF of a double-byte code page: lead and trail byte make one character.
+                Assert.Equal("你好", RtfReader.Parse("{\\rtf1\\ansi\\ansicpg936 \\'c4\\'e3\\'ba\\'c3\\par}").AllParas().First().PlainText);
             }
             finally { TestApp.Close(f); }
         }

@@ -85,5 +85,25 @@ namespace Dil.Tests
             }
             finally { TestApp.Close(f); }
         }
+
+        [Fact]
+        public void SearchStartedAgainWhileRunningListsEachFileOnce()
+        {
+            MainForm f = TestApp.Start();
+            try
+            {
+                for (int i = 0; i < 30; i++) File.WriteAllText(Path.Combine(AppPaths.Docs, "n" + i + ".txt"), "Treffer");
+                SearchDialog sd = f.ShowSearch();
+                sd.Query = "treffer";
+                // Enter again, reached while the first search pumps events after 25 files.
+                sd.BeginInvoke(new System.Action(sd.Search));
+                sd.Search();
+                TestApp.Pump();
+                Assert.Equal(30, sd.Hits);
+                Assert.Equal(30, TestApp.All(sd).OfType<ListView>().Single().Items.Count);
+                sd.Close();
+            }
+            finally { TestApp.Close(f); }
+        }
     }
 }

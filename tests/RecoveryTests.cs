@@ -44,6 +44,22 @@ namespace Dil.Tests
         }
 
         [Fact]
+        public void CopyThatCannotBeReadIsKeptAndReported()
+        {
+            Crash("Lesbar", null);
+            string broken = Path.Combine(Recovery.Root, "999999", "kaputt.rec");
+            File.WriteAllText(broken, "kein Inhalt");
+            MainForm f = TestApp.Start(fresh: false);
+            try
+            {
+                Assert.Single(f.AllDocs(), x => x.Box.Text == "Lesbar");
+                Assert.StartsWith("Fehler: " + broken, Msg.Log.Last());
+                Assert.Equal(new[] { broken }, Directory.GetFiles(Path.GetDirectoryName(broken)));
+            }
+            finally { TestApp.Close(f); }
+        }
+
+        [Fact]
         public void DeclinedRecoveryDiscardsTheCopies()
         {
             Crash("Weg damit", null);

@@ -139,10 +139,14 @@ namespace Dil.Tests
                 f.SaveDocument(f.cur, false);
                 Assert.StartsWith("Alpha Beta¹\u200B Gamma²\u200B", r.RawText);
                 Assert.EndsWith("Fußnoten\r¹ Note B\r² Note C", r.RawText);
-                r.Select(r.RawText.IndexOf("Note C"), 0);
-                Msg.TestInputs.Enqueue("falsch");
-                f.InsertFootnote();
-                Assert.Equal("Setze den Cursor in den Text, nicht in die Fußnoten.", Msg.Log.Last());
+                foreach (string at in new[] { "Note C", "Fußnoten" })
+                {
+                    Msg.Log.Clear();
+                    r.Select(r.RawText.IndexOf(at), 0);
+                    Msg.TestInputs.Enqueue("falsch");
+                    f.InsertFootnote();
+                    Assert.Equal(new[] { "Setze den Cursor in den Text, nicht in die Fußnoten." }, Msg.Log);
+                }
             }
             finally { TestApp.Close(f); }
         }

@@ -20,7 +20,8 @@ namespace Dornelia
             {
                 if (source == null)
                     using (Stream s = Assembly.GetExecutingAssembly().GetManifestResourceStream("logo.png"))
-                        source = new Bitmap(s);
+                    using (Bitmap read = new Bitmap(s))
+                        source = new Bitmap(read);   // a copy, free of the stream
                 return source;
             }
         }

@@ -229,10 +229,10 @@ namespace Dornelia
             s.PrintFooter = footer.Text;
             s.MarginMm = (int)margin.Value;
             string newDocs = docs.Text.Trim();
-            if (newDocs.Length > 0 && !string.Equals(Path.GetFullPath(newDocs).TrimEnd('\\'),
-                Path.GetFullPath(AppPaths.Docs).TrimEnd('\\'), StringComparison.OrdinalIgnoreCase))
+            try
             {
-                try
+                if (newDocs.Length > 0 && !string.Equals(Path.GetFullPath(newDocs).TrimEnd('\\'),
+                    Path.GetFullPath(AppPaths.Docs).TrimEnd('\\'), StringComparison.OrdinalIgnoreCase))
                 {
                     Directory.CreateDirectory(newDocs);
                     newDocs = Path.GetFullPath(newDocs).TrimEnd('\\');
@@ -240,8 +240,8 @@ namespace Dornelia
                         if (string.Equals(s.Favorites[i], AppPaths.Docs, StringComparison.OrdinalIgnoreCase)) s.Favorites[i] = newDocs;
                     AppPaths.Docs = newDocs; s.DocsFolder = newDocs; DocsChanged = true;
                 }
-                catch (Exception ex) { Msg.Error(L.T("Der Ordner kann nicht benutzt werden:") + "\n" + ex.Message); }
             }
+            catch (Exception ex) { Msg.Error(L.T("Der Ordner kann nicht benutzt werden:") + "\n" + ex.Message); }
             s.Save();
         }
     }

@@ -13,6 +13,7 @@ namespace Dornelia {
         readonly MainForm main;
         TextBox tb; CheckBox sub; ListView lv; Label status, where;
         string lastQuery;
+        bool searching;   // a search is running; Enter or the button do not start another
         public int Hits;
         public SearchDialog(MainForm m) {
             main = m; Theme th = m.CurrentTheme;
@@ -46,8 +47,8 @@ namespace Dornelia {
         public string Query { get { return tb.Text; } set { tb.Text = value; } }
         public string StatusText { get { return status.Text; } }
         public void Search() {
-            string q = tb.Text.Trim(); if (q.Length == 0) return;
-            lastQuery = q; lv.Items.Clear(); where.Text = L.T("Suche in:") + " " + main.Folder;
+            string q = tb.Text.Trim(); if (q.Length == 0 || searching) return;
+            searching = true; lastQuery = q; lv.Items.Clear(); where.Text = L.T("Suche in:") + " " + main.Folder;
             status.Text = L.T("Suche läuft …"); Application.DoEvents();
             string[] exts = { ".dornelia", ".txt", ".md", ".log", ".csv" };
             var files = new List<string>();
@@ -85,7 +86,7 @@ namespace Dornelia {
                 it.SubItems.Add(Path.GetDirectoryName(f));
                 it.Tag = f; lv.Items.Add(it); Hits++;
             }
-            lv.EndUpdate();
+            lv.EndUpdate(); searching = false;
             string note = string.Format(L.T("{0} Datei(en) mit Treffern · {1} Datei(en) durchsucht"), Hits, files.Count);
             if (locked > 0) note += " · " + string.Format(L.T("{0} passwortgeschützte übersprungen"), locked);
             status.Text = note;

@@ -72,6 +72,7 @@ namespace Dornelia
         private int fontNum, cr = -1, cg = -1, cb = -1;
         private int deff;
         private Encoding enc;
+        private Decoder dec;      // keeps a lead byte until its trail byte follows (double-byte code pages)
         private int ucSkip;
 
         // pictures
@@ -300,7 +301,7 @@ namespace Dornelia
                 case "cf": st.F.Color = ColorAt(p); break;
                 case "highlight": case "cb": case "chcbpat": st.F.Back = ColorAt(p); break;
                 case "deff": deff = p; break;
-                case "ansicpg": try { enc = Encoding.GetEncoding(p); } catch { } break;
+                case "ansicpg": try { enc = Encoding.GetEncoding(p); dec = null; } catch { } break;
                 case "uc": st.Uc = p; break;
                 case "u":
                     // \uN: a Unicode char; the control and its `ucN` replacement chars follow
@@ -330,7 +331,13 @@ namespace Dornelia
         private Color ColorAt(int n) { return n <= 0 || n >= colors.Count ? Color.Empty : colors[n]; }
 
         // ---- characters ----
-        private void Byte(byte b) { if (ucSkip > 0) { ucSkip--; return; } if (st.Dest == "fonttbl") { fontName.Append(enc.GetString(new byte[] { b })); return; } AddText(enc.GetString(new[] { b })); }
+        private void Byte(byte b)
+        {
+            if (ucSkip > 0) { ucSkip--; return; }
+            char[] c = new char[2];
+            string t = new string(c, 0, (dec ?? (dec = enc.GetDecoder())).GetChars(new[] { b }, 0, 1, c, 0));
+            if (st.Dest == "fonttbl") { fontName.Append(t); return; } AddText(t);
+        }
         private void Chars(string t)
         {
             if (t.Length == 0) return;

@@ -548,9 +548,12 @@ namespace Dornelia
       UpdateStatus();
     }
 
+    ContextMenuStrip editorMenu;   // the last editor menu; disposed (with its fonts) when the next one opens
+
     void ShowEditorMenu(Point pt)
     {
-      ContextMenuStrip menu = new ContextMenuStrip();
+      if (editorMenu != null) editorMenu.Dispose();
+      ContextMenuStrip menu = editorMenu = new ContextMenuStrip();
       int idx = rtb.GetCharIndexFromPosition(pt);
       int[] err = (S.Spell && rtb.SelectionLength == 0) ? rtb.ErrorAt(idx) : null;
       if (err != null)
@@ -563,7 +566,8 @@ namespace Dornelia
         {
           string sug = s;
           ToolStripMenuItem it = new ToolStripMenuItem(sug);
-          it.Font = new Font(menu.Font, FontStyle.Bold);
+          Font bold = it.Font = new Font(menu.Font, FontStyle.Bold);
+          menu.Disposed += delegate { bold.Dispose(); };
           it.Click += delegate { rtb.Select(err[0], err[1]); rtb.SelectedText = sug; rtb.RunSpellCheck(); };
           menu.Items.Add(it);
         }

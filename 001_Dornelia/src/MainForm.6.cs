@@ -683,9 +683,9 @@ namespace Dornelia
             if (string.IsNullOrEmpty(text) || text.Trim().Length == 0) return;
             int pos = rtb.SelectionStart + rtb.SelectionLength;
             int ns, ne;
-            // Footnotes may only be inserted in the body. A position past the start of the notes
-            // area is refused.
-            if (FindNotes(rtb.RawText, out ns, out ne, null) && pos > ns)
+            // Footnotes may only be inserted in the body. A position at or past the start of the
+            // notes area is refused.
+            if (FindNotes(rtb.RawText, out ns, out ne, null) && pos >= ns)
             {
                 Msg.Show(L.T("Setze den Cursor in den Text, nicht in die Fußnoten."), MessageBoxIcon.Information, MessageBoxButtons.OK);
                 return;

@@ -376,6 +376,7 @@ namespace Dornelia
         // --- recovery: written by the autosave timer, deleted after clean save ---
         internal void WriteRecovery()
         {
+            bool written = true;
             foreach (var d in AllDocs())
             {
                 if (!d.Dirty) { Recovery.Remove(d.Id); continue; }
@@ -386,14 +387,15 @@ namespace Dornelia
                         { "rtf", d.Box.Rtf }, { "saved", DateTime.Now.ToString("o") }, { "comments", CommentsJson(d) } };
                     Recovery.Write(d.Id, meta);
                 }
-                catch { }
+                catch { written = false; }
             }
-            lblFile.ToolTipText = L.T("Letzte Sicherungskopie:") + " " + DateTime.Now.ToString("HH:mm:ss");
+            if (written) lblFile.ToolTipText = L.T("Letzte Sicherungskopie:") + " " + DateTime.Now.ToString("HH:mm:ss");
         }
         internal void RestoreRecovery()
         {
             var stale = Recovery.StaleDirs(); if (stale.Count == 0) return;
             var recFiles = stale.SelectMany(d => Directory.GetFiles(d, "*.rec")).ToList();
+            var kept = new List<string>();   // folders of copies that could not be restored: they stay
             if (recFiles.Count > 0 && Msg.Ask(string.Format(L.T("Dil wurde beim letzten Mal nicht richtig beendet.\n\n{0} ungespeicherte(s) Dokument(e) können wiederhergestellt werden.\n\nJa = wiederherstellen, Nein = verwerfen"), recFiles.Count)))
             {
                 foreach (var f in recFiles)
@@ -409,11 +411,12 @@ namespace Dornelia
                         string n = Json.S(meta, "name"); if (!string.IsNullOrEmpty(n)) d.Name = n + " " + L.T("(wiederhergestellt)");
                         d.Comments = DorneliaFile.ReadComments(meta).Select(Comment.FromJson).ToList(); TrackComments(d);
                         d.Dirty = true; UpdateTabText(d); SelectDoc(d);
+                        File.Delete(f);
                     }
-                    catch { }
+                    catch (Exception ex) { kept.Add(Path.GetDirectoryName(f)); Msg.Error(Msg.Fail + ": " + f + "\n" + ex.Message); }
                 }
             }
-            foreach (var d in stale) { try { Directory.Delete(d, true); } catch { } }
+            foreach (var d in stale) { if (kept.Contains(d)) continue; try { Directory.Delete(d, true); } catch { } }
         }
     }
 }

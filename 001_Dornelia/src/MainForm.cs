@@ -228,8 +228,9 @@ namespace Dornelia
         void GoUp()
         {
             // The trailing backslash is trimmed first, so "C:\A\B\" moves up to "C:\A" and not to
-            // "C:\A\B". A drive root has no parent, so nothing happens there.
-            DirectoryInfo parent = Directory.GetParent(Folder.TrimEnd('\\'));
+            // "C:\A\B". A drive root keeps it ("C:" alone would be the drive's current folder): it
+            // has no parent, so nothing happens there.
+            DirectoryInfo parent = Directory.GetParent(Folder == Path.GetPathRoot(Folder) ? Folder : Folder.TrimEnd('\\'));
             if (parent != null) SetFolder(parent.FullName);
         }
 
