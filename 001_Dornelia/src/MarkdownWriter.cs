@@ -87,9 +87,12 @@ namespace Dornelia
                     // Monospace runs become inline code from the raw text, because backslash
                     // escapes are shown literally inside backticks. The fence is one backtick
                     // longer than any run of them in the text, and spaced off a backtick at its ends.
-                    string tick = "`"; while (core.Contains(tick)) tick += "`";
-                    string pad = core[0] == '`' || core[core.Length - 1] == '`' ? " " : "";
-                    if (t.F.Font == "Consolas" || t.F.Font == "Courier New") s = tick + pad + core + pad + tick;
+                    if (t.F.Font == "Consolas" || t.F.Font == "Courier New")
+                    {
+                        string tick = "`"; while (core.Contains(tick)) tick += "`";
+                        string pad = core[0] == '`' || core[core.Length - 1] == '`' ? " " : "";
+                        s = tick + pad + core + pad + tick;
+                    }
                     else
                     {
                         if (t.F.S) s = "~~" + s + "~~";
