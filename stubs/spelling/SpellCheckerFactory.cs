@@ -1,6 +1,6 @@
 // Stand-in for the Windows spell checking service (COM class SpellCheckerFactory, Windows 8+),
 // which these machines lack. Off Windows, Dil compiles this file instead of
-// 001_Dornelia/src/SpellCheckerFactory.cs: a managed class of the same name that implements the
+// Dil/src/SpellCheckerFactory.cs: a managed class of the same name that implements the
 // project's spelling interfaces and hands the work on to the NuGet package WeCantSpell.Hunspell
 // with the Hunspell dictionaries in /usr/share/hunspell (Debian: hunspell-de-de, hunspell-en-us).
 // Words added to the dictionary are kept for later runs in AppPaths.AppData/spelling.
