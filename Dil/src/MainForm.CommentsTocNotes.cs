@@ -633,8 +633,8 @@ namespace Dornelia
             {
                 // The new marker is queued before the existing marker at the same slot, so
                 // numbering follows text order. Each marker ends in U+200B.
-                if (i == idx) ops.Add(Tuple.Create(insertAt, 0, Sup(++num) + '\u200B'));
-                if (i < marks.Count) ops.Add(Tuple.Create(marks[i].Index, marks[i].Length, Sup(++num) + '\u200B'));
+                if (i == idx) ops.Add(Tuple.Create(insertAt, 0, Sup(++num) + NoteEnd));
+                if (i < marks.Count) ops.Add(Tuple.Create(marks[i].Index, marks[i].Length, Sup(++num) + NoteEnd));
             }
             int newCaret = -1, shift = 0;
             // Edits run from the last position to the first, so earlier offsets in raw stay valid

@@ -543,7 +543,7 @@ namespace Dornelia
 		{
 			char[] a = raw.ToCharArray();
 			for (int i = 0; i < a.Length; i++)
-				if (a[i] == 0xFFFC || a[i] == 0x07 || (a[i] >= 0xFFF9 && a[i] <= 0xFFFB) || a[i] == 0x2610 || a[i] == 0x2611) a[i] = ' ';
+				if (a[i] == 0xFFFC || a[i] == 0x07 || (a[i] >= 0xFFF9 && a[i] <= 0xFFFB) || a[i] == BoxOpen || a[i] == BoxDone) a[i] = ' ';
 			return new string(a);
 		}
 

@@ -424,7 +424,7 @@ namespace Dornelia
       List<int> starts = new List<int> { r[0] };
       for (int i = t.IndexOf('\r', r[0]); i >= 0 && i < r[1]; i = t.IndexOf('\r', i + 1))
         starts.Add(i + 1);
-      bool allBoxed = starts.TrueForAll(s => s < t.Length && (t[s] == '☐' || t[s] == '☑'));
+      bool allBoxed = starts.TrueForAll(s => s < t.Length && (t[s] == BoxOpen || t[s] == BoxDone));
       for (int i = starts.Count - 1; i >= 0; i--)
       {
         int s = starts[i];
@@ -433,11 +433,11 @@ namespace Dornelia
           int len = (s + 1 < t.Length && t[s + 1] == ' ') ? 2 : 1;
           rtb.Select(s, len); rtb.SelectedText = "";
         }
-        else if (s >= t.Length || (t[s] != '☐' && t[s] != '☑'))
+        else if (s >= t.Length || (t[s] != BoxOpen && t[s] != BoxDone))
         {
           rtb.Select(s, 0);
           float fs = SelFont().Size;
-          rtb.SelectedText = "☐ ";
+          rtb.SelectedText = BoxOpen + " ";
           rtb.Select(s, 1);
           rtb.SelectionFont = new Font("Segoe UI Symbol", fs, FontStyle.Regular);
         }

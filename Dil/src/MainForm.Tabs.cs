@@ -373,13 +373,13 @@ namespace Dornelia {
             if (e.Button != System.Windows.Forms.MouseButtons.Left || box.SelectionLength != 0) return;
             int idx = box.GetCharIndexFromPosition(e.Location);
             string ch = box.GetRange(idx, idx + 1);
-            if (ch != '☐'.ToString() && ch != '☑'.ToString()) return;
+            if (ch != BoxOpen.ToString() && ch != BoxDone.ToString()) return;
             var p = box.GetPositionFromCharIndex(idx);
             // The click must land on the glyph itself: from 2 px before it to about 1.8 times the
             // zoomed font size after it. Text to the right of a box does not toggle it.
             if (e.X < p.X - 2 || e.X > p.X + (int)(box.Font.Size * box.ZoomFactor * 1.8f)) return;
             box.Select(idx, 1);
-            box.SelectedText = ch == '☐'.ToString() ? '☑'.ToString() : '☐'.ToString();
+            box.SelectedText = ch == BoxOpen.ToString() ? BoxDone.ToString() : BoxOpen.ToString();
             // The caret is placed after the glyph instead of leaving it selected.
             box.Select(idx + 1, 0);
         }

@@ -21,7 +21,7 @@ namespace Dornelia
         /// <summary>Eine Zeile der Fußnoten: hochgestellte Nummer (1), Leerzeichen, Text (2).</summary>
         static readonly Regex EntryRx = new Regex("^([" + SupDigits + "]+) (.*)$");
         /// <summary>Fußnotenzeichen im Text: hochgestellte Ziffern mit U+200B dahinter.</summary>
-        static readonly Regex MarkerRx = new Regex("[" + SupDigits + "]+\u200B");
+        static readonly Regex MarkerRx = new Regex("[" + SupDigits + "]+" + NoteEnd);
         /// <summary>Typische Tippfehler (klein geschrieben) und ihre Verbesserung.</summary>
         static readonly Dictionary<string, string> FixDe = new Dictionary<string, string>
         {

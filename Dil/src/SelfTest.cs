@@ -194,7 +194,7 @@ namespace Dornelia
             // Checkliste umschalten
             f.ToggleChecklist();
             T("Checkliste in der richtigen Zeile", r.RawText.Contains("☐ Noch ein Fehlr"));
-            int cb = r.RawText.IndexOf('☐');
+            int cb = r.RawText.IndexOf(MainForm.BoxOpen);
             Point pos = r.GetPositionFromCharIndex(cb);
             r.Select(0, 0);
             // The click lands a few pixels inside the box glyph's top-left corner. The selection

@@ -24,11 +24,11 @@ namespace Dornelia {
         public static void Run(string dir, bool quiet) {
             var s = Settings.Load();
             L.En = s.Language == "en";
-            string exe = Path.Combine(dir, "Dil.exe");
+            string exe = Path.Combine(dir, InstallHelper.ExeName);
             // Wait until the program is no longer running from this folder.
             for (int i = 0; i < 50; i++) {
                 bool running = false;
-                foreach (var p in Process.GetProcessesByName(Path.GetFileNameWithoutExtension("Dil.exe"))) {
+                foreach (var p in Process.GetProcessesByName(Path.GetFileNameWithoutExtension(InstallHelper.ExeName))) {
                     try {
                         // MainModule can throw for processes of other users or bitness; those are
                         // skipped and count as not running.
@@ -46,7 +46,7 @@ namespace Dornelia {
             foreach (string p in new[] { InstallHelper.StartMenuLink, InstallHelper.DesktopLink }) {
                 try { if (File.Exists(p)) File.Delete(p); } catch { }
             }
-            foreach (string f in new[] { exe, Path.Combine(dir, "Dil.ico") }) {
+            foreach (string f in new[] { exe, Path.Combine(dir, InstallHelper.IconName) }) {
                 try { if (File.Exists(f)) File.Delete(f); } catch { }
             }
             // delete the program folder only if it's empty

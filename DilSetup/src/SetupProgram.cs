@@ -26,9 +26,9 @@ namespace Dornelia
             if (args.Length == 2 && args[0] == "--test-extract")
             {
                 Directory.CreateDirectory(args[1]);
-                SetupForm.Extract("app.exe", Path.Combine(args[1], "Dil.exe"));
-                SetupForm.Extract("app.ico", Path.Combine(args[1], "Dil.ico"));
-                SetupForm.Extract("shell.dll", Path.Combine(args[1], "DilShell.dll"));
+                SetupForm.Extract("app.exe", Path.Combine(args[1], InstallHelper.ExeName));
+                SetupForm.Extract("app.ico", Path.Combine(args[1], InstallHelper.IconName));
+                SetupForm.Extract("shell.dll", Path.Combine(args[1], InstallHelper.ShellDll));
                 return 0;
             }
 
@@ -73,7 +73,7 @@ namespace Dornelia
                 // keeps the current desktop-link and file-association choices instead of asking
                 // again.
                 string target = InstallHelper.InstalledDir() ?? InstallHelper.DefaultDir;
-                string exePath = Path.Combine(target, "Dil.exe");
+                string exePath = Path.Combine(target, InstallHelper.ExeName);
                 try
                 {
                     WaitForExit(exePath);
@@ -97,7 +97,7 @@ namespace Dornelia
                 {
                     string target = InstallHelper.DefaultDir;
                     SetupForm.Install(target, true, true);
-                    if (run) Process.Start(new ProcessStartInfo(Path.Combine(target, "Dil.exe")) { WorkingDirectory = target });
+                    if (run) Process.Start(new ProcessStartInfo(Path.Combine(target, InstallHelper.ExeName)) { WorkingDirectory = target });
                     return 0;
                 }
                 catch { return 1; }
@@ -249,7 +249,7 @@ namespace Dornelia
             {
                 // The exe path is rebuilt from dir.Text. That box is hidden on this page, so it
                 // still holds the folder that was installed to.
-                if (start.Checked) try { Process.Start(new ProcessStartInfo(Path.Combine(dir.Text, "Dil.exe")) { WorkingDirectory = dir.Text }); } catch { }
+                if (start.Checked) try { Process.Start(new ProcessStartInfo(Path.Combine(dir.Text, InstallHelper.ExeName)) { WorkingDirectory = dir.Text }); } catch { }
                 Close();
             };
             page2.Controls.AddRange(new Control[] { done, hint, link, start, finish });
@@ -295,12 +295,12 @@ namespace Dornelia
         // Close a running instance of the app (current or old installation).
         void CloseRunning(string target)
         {
-            string exe = Path.Combine(target, "Dil.exe");
+            string exe = Path.Combine(target, InstallHelper.ExeName);
             string old = InstallHelper.OldInstalledExe();
             // The list collects processes by the current name and by the old "DORNELIA Editor" name.
             // Only processes whose path matches the target exe or the old installed exe are
             // closed; other copies are left running.
-            var procs = new System.Collections.Generic.List<Process>(Process.GetProcessesByName(Path.GetFileNameWithoutExtension("Dil.exe")));
+            var procs = new System.Collections.Generic.List<Process>(Process.GetProcessesByName(Path.GetFileNameWithoutExtension(InstallHelper.ExeName)));
             procs.AddRange(Process.GetProcessesByName("DORNELIA Editor"));
             foreach (Process proc in procs)
             {
@@ -331,8 +331,8 @@ namespace Dornelia
             // locked.
             InstallHelper.RemoveOldDorneliaEditor();
             Directory.CreateDirectory(target);
-            string exe = Path.Combine(target, "Dil.exe");
-            string ico = Path.Combine(target, "Dil.ico");
+            string exe = Path.Combine(target, InstallHelper.ExeName);
+            string ico = Path.Combine(target, InstallHelper.IconName);
             Extract("app.exe", exe);
             Extract("app.ico", ico);
             InstallHelper.CreateShortcut(InstallHelper.StartMenuLink, exe, "", target, ico, Brand.Name + " – " + SetupProgram.Studio);
@@ -348,7 +348,7 @@ namespace Dornelia
             // where Windows allows it.
             try
             {
-                string shell = Path.Combine(target, "DilShell.dll");
+                string shell = Path.Combine(target, InstallHelper.ShellDll);
                 try { Extract("shell.dll", shell); }
                 catch (IOException)
                 {
