@@ -162,7 +162,7 @@ namespace Dornelia
         public static string S(Dictionary<string, object> d, string k)
         {
             object v = Get(d, k);
-            return v == null ? (string)null : Convert.ToString(v, System.Globalization.CultureInfo.InvariantCulture);
+            return v == null ? null : Convert.ToString(v, System.Globalization.CultureInfo.InvariantCulture);
         }
         public static int I(Dictionary<string, object> d, string k, int def)
         {

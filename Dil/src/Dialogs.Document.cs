@@ -129,9 +129,9 @@ namespace Dornelia
             string od = Environment.GetEnvironmentVariable("OneDrive");
             if (!string.IsNullOrEmpty(od) && Directory.Exists(od))
             {
-                Button od2 = new Button { Text = "OneDrive", Location = new Point(390, 245), Size = new Size(82, 25) };
-                od2.Click += (o, e) => docs.Text = Path.Combine(od, "Dil Dokumente");
-                ta.Controls.Add(od2);
+                Button oneDrive = new Button { Text = "OneDrive", Location = new Point(390, 245), Size = new Size(82, 25) };
+                oneDrive.Click += (o, e) => docs.Text = Path.Combine(od, "Dil Dokumente");
+                ta.Controls.Add(oneDrive);
             }
             ta.Controls.Add(new Label { Text = L.T("Vorhandene Dokumente bleiben im alten Ordner."), Location = new Point(16, 276), AutoSize = true, ForeColor = theme.Muted });
 

@@ -247,14 +247,13 @@ namespace Dornelia
                                 // start with a slash, which makes them relative to the package
                                 // root.
                                 string path = target.StartsWith("/") ? target.Substring(1) : "word/" + target;
-                                var zipPath = path;
-                                var ent = c.Zip.GetEntry(zipPath);
+                                var ent = c.Zip.GetEntry(path);
                                 if (ent != null)
                                 {
                                     byte[] data;
                                     using (var s = ent.Open()) { var ms = new MemoryStream(); s.CopyTo(ms); data = ms.ToArray(); }
-                                    string kind = zipPath.EndsWith(".png", StringComparison.OrdinalIgnoreCase) ? "png"
-                                                : (zipPath.EndsWith(".jpg", StringComparison.OrdinalIgnoreCase) || zipPath.EndsWith(".jpeg", StringComparison.OrdinalIgnoreCase)) ? "jpeg" : null;
+                                    string kind = path.EndsWith(".png", StringComparison.OrdinalIgnoreCase) ? "png"
+                                                : (path.EndsWith(".jpg", StringComparison.OrdinalIgnoreCase) || path.EndsWith(".jpeg", StringComparison.OrdinalIgnoreCase)) ? "jpeg" : null;
                                     // Pictures that are neither PNG nor JPEG, judged by file
                                     // extension, are re-encoded as PNG through System.Drawing. If
                                     // decoding fails, ToPng returns null and the picture is

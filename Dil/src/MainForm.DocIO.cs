@@ -13,18 +13,18 @@ using System.Windows.Forms;
 
 namespace Dornelia
 {
-    // Печать, экспорт PDF, обновления, ассоциации,
-    // recovery, pipe-сервер, focus mode, outline.
+    // Printing, PDF export, updates, associations,
+    // recovery, pipe server, focus mode, outline.
     internal partial class MainForm
     {
-        // --- печать ---
+        // --- printing ---
         internal PrintDocument NewPrintDoc()
         {
             var pd = new PrintDocument { DocumentName = DocName(cur) };
             pd.DefaultPageSettings.Margins = PageMargins; pd.DefaultPageSettings.Landscape = printLandscape;
             pd.BeginPrint += (s, e) => { printPos = 0; printPage = 0; printPages = 0;
-                try { var ps2 = pd.DefaultPageSettings; var b2 = ps2.Bounds; var mb2 = new Rectangle(ps2.Margins.Left, ps2.Margins.Top, b2.Width - ps2.Margins.Left - ps2.Margins.Right, b2.Height - ps2.Margins.Top - ps2.Margins.Bottom);
-                    using (Graphics mg = pd.PrinterSettings.CreateMeasurementGraphics(ps2)) printPages = rtb.CountPages(mg, mb2, b2); }
+                try { var ps = pd.DefaultPageSettings; var bounds = ps.Bounds; var margins = new Rectangle(ps.Margins.Left, ps.Margins.Top, bounds.Width - ps.Margins.Left - ps.Margins.Right, bounds.Height - ps.Margins.Top - ps.Margins.Bottom);
+                    using (Graphics mg = pd.PrinterSettings.CreateMeasurementGraphics(ps)) printPages = rtb.CountPages(mg, margins, bounds); }
                 catch { printPages = 0; } };
             pd.PrintPage += (s, e) => { printPage++; int before = printPos; printPos = rtb.FormatRange(true, before, e.Graphics, e.MarginBounds, e.PageBounds);
                 if (S.PrintHeaderFooter) { DrawHeaderFooter(e.Graphics, S.HeaderText, e.MarginBounds, true); DrawHeaderFooter(e.Graphics, S.FooterText, e.MarginBounds, false); }

@@ -79,7 +79,7 @@ namespace Dornelia {
             CurrentTheme = t;
             // The shared ToolStripManager renderer is switched too, so menus and strips drawn by
             // WinForms follow the theme.
-            System.Windows.Forms.ToolStripManager.Renderer = t.Dark ? (System.Windows.Forms.ToolStripRenderer)darkRenderer : lightRenderer;
+            System.Windows.Forms.ToolStripManager.Renderer = t.Dark ? darkRenderer : lightRenderer;
             BackColor = t.Back;
             ForeColor = t.Fore;
             foreach (var ts in new System.Windows.Forms.ToolStrip[] { menu, tsMain, tsFiles, status, ctx, tabMenu }) {

@@ -443,7 +443,7 @@ namespace Dornelia
         }
 
         // ======================================================================
-        //  Datei-Browser: eigene Dateien per Drag & Drop nach auszen ziehen
+        //  Datei-Browser: eigene Dateien per Drag & Drop nach außen ziehen
         // ======================================================================
 
         void ListItemDrag(object sender, ItemDragEventArgs e)
@@ -547,7 +547,7 @@ namespace Dornelia
         //   Suchen
         // ======================================================================
 
-        /// <summary>Öffnet das Fenster 'Suchen und Ersetzen' oder holt es nach vorn.</summary>
+        /// <summary>Öffnet das Fenster 'In Dateien suchen' oder holt es nach vorn.</summary>
         internal SearchDialog ShowSearch()
         {
             // A dialog the user has closed is disposed, so a new one is created. Otherwise the
