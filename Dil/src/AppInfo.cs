@@ -23,7 +23,7 @@ namespace Dornelia
     static class AppPaths
     {
         private static readonly string Studio = Path.Combine(
-            Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "ZalmeTec");
+            Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), AppInfo.Studio);
         public static string AppData = Path.Combine(Studio, "Dil");
 
         /// <summary>Einmaliger Umzug des alten Nutzerordners (DORNELIA Editor -> Dil).</summary>

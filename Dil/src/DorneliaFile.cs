@@ -35,7 +35,7 @@ namespace Dornelia
 
             var top = new Dictionary<string, object>();
             top["format"] = "DORNELIA";
-            top["version"] = 1;
+            top["version"] = AppInfo.FormatVersion;
             top["generator"] = AppInfo.Generator;
             top["title"] = Path.GetFileNameWithoutExtension(path);
             top["author"] = Environment.UserName;

@@ -337,7 +337,7 @@ namespace Dornelia
         void RegisterAssociation()
         {
             if (!Msg.Ask(L.T(".dornelia-Dateien sollen per Doppelklick im Explorer mit Dil geöffnet werden.\n\nDafür wird ein Eintrag für deinen Benutzer gesetzt (keine Adminrechte nötig). Fortfahren?"))) return;
-            try { string exe = Application.ExecutablePath; InstallHelper.RegisterAssociation(exe, Path.Combine(Path.GetDirectoryName(exe), InstallHelper.IconName), "ZalmeTec"); Msg.Show(L.T("Fertig. .dornelia-Dateien öffnen sich jetzt per Doppelklick mit Dil."), MessageBoxIcon.Information); }
+            try { string exe = Application.ExecutablePath; InstallHelper.RegisterAssociation(exe, Path.Combine(Path.GetDirectoryName(exe), InstallHelper.IconName), AppInfo.Studio); Msg.Show(L.T("Fertig. .dornelia-Dateien öffnen sich jetzt per Doppelklick mit Dil."), MessageBoxIcon.Information); }
             catch (Exception ex) { Msg.Error(L.T("Verknüpfung fehlgeschlagen:") + "\n" + ex.Message); }
         }
         void CreateDesktopShortcut()

@@ -197,7 +197,7 @@ namespace Dornelia
             // Hilfe
             ToolStripMenuItem mHelp = MenuOf(L.T("&Hilfe"),
                 MI(L.T("&Tastenkürzel"), ShowShortcuts),
-                MI(string.Format(L.T("{0}-&Webseite öffnen"), "ZalmeTec"), () => OpenUrl("https://zalmetec.com/")),
+                MI(string.Format(L.T("{0}-&Webseite öffnen"), AppInfo.Studio), () => OpenUrl(AppInfo.Url)),
                 MI(L.T("&Geheimnisse…"), ShowSecretProgress),
                 Sep(),
                 MI(L.T("Ü&ber") + " Dil", () => { using (AboutDialog d = new AboutDialog(this)) d.ShowDialog(this); }, Keys.F1));
@@ -229,8 +229,8 @@ namespace Dornelia
             lblSpell = new ToolStripStatusLabel { IsLink = true, LinkBehavior = LinkBehavior.HoverUnderline, ToolTipText = K(L.T("Rechtschreibprüfung ein/aus (F7)")) };
             lblSpell.Click += delegate { ToggleSpell(); };
             lblZoom = new ToolStripStatusLabel();
-            lblStudio = new ToolStripStatusLabel { Text = (holidayText != null ? holidayText + "  ·  " : "") + L.T("von") + " ZalmeTec", IsLink = true, LinkBehavior = LinkBehavior.HoverUnderline, ToolTipText = "https://zalmetec.com/" };
-            lblStudio.Click += delegate { OpenUrl("https://zalmetec.com/"); };
+            lblStudio = new ToolStripStatusLabel { Text = (holidayText != null ? holidayText + "  ·  " : "") + L.T("von") + " " + AppInfo.Studio, IsLink = true, LinkBehavior = LinkBehavior.HoverUnderline, ToolTipText = AppInfo.Url };
+            lblStudio.Click += delegate { OpenUrl(AppInfo.Url); };
             foreach (ToolStripStatusLabel l in new[] { lblPage, lblPos, lblCount, lblRead, lblGoal, lblSpell, lblZoom, lblStudio })
             { l.BorderSides = ToolStripStatusLabelBorderSides.Left; l.Padding = new Padding(6, 0, 6, 0); }
             status.Items.AddRange(new ToolStripItem[] { lblFile, lblPage, lblPos, lblCount, lblRead, lblGoal, lblSpell, lblZoom, lblStudio });
