@@ -235,7 +235,8 @@ namespace Dornelia
                     Path.GetFullPath(AppPaths.Docs).TrimEnd('\\'), StringComparison.OrdinalIgnoreCase))
                 {
                     Directory.CreateDirectory(newDocs);
-                    newDocs = Path.GetFullPath(newDocs).TrimEnd('\\');
+                    newDocs = Path.GetFullPath(newDocs);
+                    if (newDocs != Path.GetPathRoot(newDocs)) newDocs = newDocs.TrimEnd('\\');
                     for (int i = 0; i < s.Favorites.Count; i++)
                         if (string.Equals(s.Favorites[i], AppPaths.Docs, StringComparison.OrdinalIgnoreCase)) s.Favorites[i] = newDocs;
                     AppPaths.Docs = newDocs; s.DocsFolder = newDocs; DocsChanged = true;
